@@ -41,25 +41,25 @@ public class AllegroDefaults
     /// Import orders task (system name, model type, execution period in seconds)
     /// </summary>
     public static (string SystemName, string Type, int Seconds) ImportOrdersTask =>
-        ("MelveVo" + SystemName + "ImportOrdersTask", "MelveVo.Plugin.Marketplace.Allegro.ImportOrdersTask", 600);
+        ("MelveVo" + SystemName + "ImportOrdersTask", "MelveVo.Plugin.Marketplace.Allegro.Services.ImportOrdersTask", 600);
 
     /// <summary>
     /// Send tracking numbers task
     /// </summary>
     public static (string SystemName, string Type, int Seconds) SendTrackingTask =>
-        ("MelveVo" + SystemName + "SendTrackingTask", "MelveVo.Plugin.Marketplace.Allegro.SendTrackingTask", 600);
+        ("MelveVo" + SystemName + "SendTrackingTask", "MelveVo.Plugin.Marketplace.Allegro.Services.SendTrackingTask", 600);
 
     /// <summary>
     /// Listing upload task
     /// </summary>
     public static (string SystemName, string Type, int Seconds) UploadListingsTask =>
-        ("MelveVo" + SystemName + "UploadListingsTask", "MelveVo.Plugin.Marketplace.Allegro.UploadListingsTask", 1800);
+        ("MelveVo" + SystemName + "UploadListingsTask", "MelveVo.Plugin.Marketplace.Allegro.Services.UploadListingsTask", 1800);
 
     /// <summary>
     /// Price and quantity synchronization task
     /// </summary>
     public static (string SystemName, string Type, int Seconds) SyncPriceQuantityTask =>
-        ("MelveVo" + SystemName + "SyncPriceQuantityTask", "MelveVo.Plugin.Marketplace.Allegro.SyncPriceQuantityTask", 900);
+        ("MelveVo" + SystemName + "SyncPriceQuantityTask", "MelveVo.Plugin.Marketplace.Allegro.Services.SyncPriceQuantityTask", 900);
 
     /// <summary>
     /// Payment method system name
@@ -614,6 +614,36 @@ public class AllegroDefaults
     /// Hidden Allegro order block on the order details page.
     /// </summary>
     public static string HideOrderBlock => "MelveVoAllegro.HideOrderBlock";
+
+    #endregion
+
+    #region Authorization and views
+
+    /// <summary>
+    /// Cookie keeping the authorization flow data (redirect URI and PKCE code verifier)
+    /// </summary>
+    public static string AudCookieName => "MelveVoAllegro.Authorization";
+
+    /// <summary>
+    /// Options of the authorization flow cookie
+    /// </summary>
+    public static Microsoft.AspNetCore.Http.CookieOptions HideAuthenticationCookieOptions => new()
+    {
+        HttpOnly = true,
+        IsEssential = true,
+        SameSite = Microsoft.AspNetCore.Http.SameSiteMode.Lax,
+        Expires = DateTimeOffset.UtcNow.AddHours(1)
+    };
+
+    /// <summary>
+    /// Category map list view path
+    /// </summary>
+    public static string CategoryMapViewPath => "~/Plugins/MelveVo.Plugin.Marketplace.Allegro/Areas/Admin/Views/AllegroCategoryMap/List.cshtml";
+
+    /// <summary>
+    /// Admin comment marking customers created from Allegro orders
+    /// </summary>
+    public static string CustomerMark => "Created by the Allegro integration";
 
     #endregion
 }

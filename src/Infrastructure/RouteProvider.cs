@@ -13,7 +13,7 @@ public class RouteProvider : IRouteProvider
             new { controller = "Allegro", action = "Configuration", area = AreaNames.ADMIN });
 
         endpointRouteBuilder.MapControllerRoute(AllegroDefaults.CallbackRouteName, AllegroDefaults.CallbackPath,
-            new { controller = "Allegro", action = "OAuthCallback", area = AreaNames.ADMIN });
+            new { controller = "AllegroAccount", action = "Callback", area = AreaNames.ADMIN });
     }
 
     public int Priority => 0;

@@ -103,6 +103,22 @@ public class AllegroAccountService
             .UpdateAsync();
     }
 
+    /// <summary>
+    /// Saves the refresh token of a completed authorization; the account keeps no expiry date, so expiresAt is not stored
+    /// </summary>
+    public virtual async Task UpdateAuthorizationAsync(int accountId, string refreshToken, DateTime? expiresAt)
+    {
+        if (accountId <= 0 || string.IsNullOrWhiteSpace(refreshToken))
+            return;
+
+        await _accountRepository.Table.Where(allegroAccount => allegroAccount.Id == accountId)
+            .Set(allegroAccount => allegroAccount.RefreshToken, refreshToken)
+            .Set(allegroAccount => allegroAccount.OAuthState, (string)null)
+            .Set(allegroAccount => allegroAccount.LastError, (string)null)
+            .Set(allegroAccount => allegroAccount.UpdatedOnUtc, DateTime.UtcNow)
+            .UpdateAsync();
+    }
+
     public virtual async Task UpdateLastErrorAsync(int accountId, string error)
     {
         if (accountId <= 0)

@@ -42,7 +42,7 @@ namespace MelveVo.Plugin.Marketplace.Allegro.Services
 				{
 					await _logService.LogAsync(account, AllegroLogType.Tracking, AllegroLogLevel.Warning,
 						$"Shipment #{shipment.Id} of order {order.CustomOrderNumber} has not got a tracking number yet.",
-						orderId: order.Id, allegroOrderId: record.CheckoutFormId);
+						orderId: order.Id, sku: record.CheckoutFormId);
 					continue;
 				}
 
@@ -67,7 +67,7 @@ namespace MelveVo.Plugin.Marketplace.Allegro.Services
 						AllegroDefaults.ShipmentTrackingSentAttribute, "Not possible");
 					await _logService.LogAsync(account, AllegroLogType.Tracking, AllegroLogLevel.Warning,
 						$"Shipment #{shipment.Id} of order {order.CustomOrderNumber} does not contain any products from this Allegro offer.",
-						orderId: order.Id, allegroOrderId: record.CheckoutFormId);
+						orderId: order.Id, sku: record.CheckoutFormId);
 					continue;
 				}
 
@@ -86,7 +86,7 @@ namespace MelveVo.Plugin.Marketplace.Allegro.Services
 					error = $"Shipment #{shipment.Id}: {response.Error}";
 					await _logService.LogAsync(account, AllegroLogType.Tracking, AllegroLogLevel.Error,
 						$"Waybill {waybill} for order {order.CustomOrderNumber} was rejected: {response.Error}",
-						response.FormatDetails(), order.Id, allegroOrderId: record.CheckoutFormId);
+						response.FormatDetails(), order.Id, sku: record.CheckoutFormId);
 					break;
 				}
 
@@ -101,9 +101,9 @@ namespace MelveVo.Plugin.Marketplace.Allegro.Services
 				sent++;
 				await AddOrderNoteAsync(order.Id,
 					$"Shipment #{shipment.Id} sent via {carrierName ?? carrierId}, waybill {waybill}.");
-				await _logService.LogAsync(account, AllegroLogType.Tracking, AllegroLogLevel.Notice,
+				await _logService.LogAsync(account, AllegroLogType.Tracking, AllegroLogLevel.Success,
 					$"Waybill {waybill} ({carrierId}) for order {order.CustomOrderNumber} ({lineItems.Count} items) added.",
-					response.FormatDetails(), order.Id, allegroOrderId: record.CheckoutFormId);
+					response.FormatDetails(), order.Id, sku: record.CheckoutFormId);
 			}
 
 			if (!string.IsNullOrEmpty(error))
@@ -123,7 +123,7 @@ namespace MelveVo.Plugin.Marketplace.Allegro.Services
 					error = $"Fulfillment status: {fulfillmentError}";
 					await _logService.LogAsync(account, AllegroLogType.Tracking, AllegroLogLevel.Warning,
 						$"Status SENT for Allegro order {record.CheckoutFormId} was not accepted: {fulfillmentError}", fulfillmentDetails,
-						order.Id, allegroOrderId: record.CheckoutFormId);
+						order.Id, sku: record.CheckoutFormId);
 					await FailTrackingAsync(record, error);
 					return (sent, error);
 				}
@@ -169,7 +169,7 @@ namespace MelveVo.Plugin.Marketplace.Allegro.Services
 		public virtual async Task<AllegroRunResult> SendTrackingAsync(int? accountId = null, bool waitForRun = false)
 		{
 			var result = new AllegroRunResult();
-			if (!await g.WaitAsync(waitForRun ? AllegroDefaults.ManualRunWait : TimeSpan.Zero))
+			if (!await refreshGate.WaitAsync(waitForRun ? AllegroDefaults.ManualRunWait : TimeSpan.Zero))
 			{
 				result.IsBusy = true;
 				return result;
@@ -228,7 +228,7 @@ namespace MelveVo.Plugin.Marketplace.Allegro.Services
 								await FailTrackingAsync(record, exception.Message);
 								await _logService.LogAsync(account, AllegroLogType.Tracking, AllegroLogLevel.Error,
 									$"An error has occurred while sending tracking of Allegro order {record.CheckoutFormId}: {exception.Message}",
-									exception.ToString(), record.OrderId, allegroOrderId: record.CheckoutFormId);
+									exception.ToString(), record.OrderId, sku: record.CheckoutFormId);
 							}
 						}
 					}
@@ -242,7 +242,7 @@ namespace MelveVo.Plugin.Marketplace.Allegro.Services
 			}
 			finally
 			{
-				g.Release();
+				refreshGate.Release();
 			}
 
 			return result;

@@ -1,5 +1,4 @@
 using MelveVo.Plugin.Marketplace.Allegro.Api;
-using MelveVo.Plugin.Marketplace.Allegro.Constants;
 using MelveVo.Plugin.Marketplace.Allegro.Domain;
 using Newtonsoft.Json.Linq;
 using Nop.Core.Domain.Catalog;
@@ -44,7 +43,7 @@ namespace MelveVo.Plugin.Marketplace.Allegro.Services
             var selectedRecords = await _allegroOrderService.GetByIdsAsync(recordIds);
 
             var records = selectedRecords
-                .Where(record => record.OrderId > 0 && record.TrackingStatus != TrackingSyncStatus.None)
+                .Where(record => record.OrderId > 0 && record.TrackingStatus != AllegroTrackingStatus.NotRequired)
                 .Take(AllegroDefaults.MaxRowsPerAdminRequest)
                 .ToList();
 

@@ -31,7 +31,8 @@ public partial class AllegroManager
         ArgumentNullException.ThrowIfNull(account, "Account is required.");
 
         var redirectUri = await GetRedirectUriAsync(account);
-        var (tokenResponse, error) = await _allegroHttpClient.ExchangeCodeAsync(account, code, redirectUri);
+        var exchangeResponse = await _allegroHttpClient.ExchangeAuthorizationCodeAsync(account, code, redirectUri, null);
+        var (tokenResponse, error) = (exchangeResponse.Data, exchangeResponse.Error);
         if (tokenResponse == null)
         {
             account.OAuthState = null;
@@ -82,7 +83,7 @@ public partial class AllegroManager
 
         await _logService.LogAsync(account,
             AllegroLogType.Connection,
-            string.IsNullOrEmpty(account.LastError) ? AllegroLogLevel.Info : AllegroLogLevel.Warning,
+            string.IsNullOrEmpty(account.LastError) ? AllegroLogLevel.Success : AllegroLogLevel.Warning,
             $"Allegro account {account.Name}: connected as {account.SellerLogin}, marketplace {account.MarketplaceId}, currency {account.CurrencyCode}, language {account.Language}. " +
             (string.IsNullOrEmpty(account.LastError) ? string.Empty : $"Errors: {account.LastError}"),
             $"{meResponse.FormatDetails()}{Environment.NewLine}{Environment.NewLine}{marketplacesResponse.FormatDetails()}");

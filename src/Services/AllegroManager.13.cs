@@ -40,7 +40,7 @@ public partial class AllegroManager
             if (product == null)
             {
                 record = await SaveOrderRecordAsync(account, record, form,
-                    AllegroOrderImportStatus.ProductMissing, 0, AllegroTrackingStatus.NotSent,
+                    AllegroOrderImportStatus.Skipped, 0, AllegroTrackingStatus.NotRequired,
                     $"Brak produktu nop dla oferty: {lineItem.Offer?.Id}, ext.id: {lineItem.Offer?.External?.Id}");
                 return record;
             }
@@ -211,7 +211,7 @@ public partial class AllegroManager
         };
 
         await _orderService.InsertOrderAsync(order);
-        var trackingStatus = shipSent ? AllegroTrackingStatus.NotSent : AllegroTrackingStatus.Pending;
+        var trackingStatus = shipSent ? AllegroTrackingStatus.NotRequired : AllegroTrackingStatus.Pending;
         record = await SaveOrderRecordAsync(
             account,
             record,
@@ -321,10 +321,10 @@ public partial class AllegroManager
             await _logger.ErrorAsync($"{AllegroDefaults.SystemName}: Błąd zdarzeń zamówienia nop ID {order.Id}: {exc.Message}", exc);
         }
 
-        await _logService.LogAsync(account, AllegroLogType.Request, AllegroLogLevel.Information,
+        await _logService.LogAsync(account, AllegroLogType.OrderImport, AllegroLogLevel.Success,
             $"Utworzono zamówienie nop dla Allegro {externalOrderId}, numer: {order.CustomOrderNumber}, status: {form.Status}, fulfillment: {form.Fulfillment?.Status}, płatność: {form.Payment?.Type}, pozycje: {mappings.Count}",
             orderId: order.Id,
-            externalId: externalOrderId);
+            sku: externalOrderId);
 
         return record;
     }

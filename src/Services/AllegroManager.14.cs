@@ -15,14 +15,14 @@ public partial class AllegroManager
         var result = await _allegroHttpClient.SearchProductsByGtinAsync(account, gtin);
         if (!result.IsSuccess)
         {
-            await _logService.LogAsync(account, AllegroLogType.Catalog, AllegroLogLevel.Error, $"{gtin} - {result.Error}", result.FormatDetails(), relatedRecordId: gtin);
+            await _logService.LogAsync(account, AllegroLogType.Catalog, AllegroLogLevel.Error, $"{gtin} - {result.Error}", result.FormatDetails(), sku: gtin);
             return (null, $"Error: {result.Error}");
         }
 
         var productsFromAllegro = result.Data?.Products?.Where(product => !string.IsNullOrWhiteSpace(product.Id)).ToList() ?? [];
         var listedProduct = productsFromAllegro.FirstOrDefault(product => string.Equals(product.Publication?.Status, AllegroDefaults.ProductListed, StringComparison.InvariantCultureIgnoreCase)) ?? productsFromAllegro.FirstOrDefault();
 
-        await _logService.LogAsync(account, AllegroLogType.Catalog, AllegroLogLevel.Info, listedProduct is null ? $"{gtin} - No product found" : $"{gtin} - {listedProduct.Name} - ID: {listedProduct.Id} - {listedProduct.Category?.Id}", result.FormatDetails(), relatedRecordId: gtin);
+        await _logService.LogAsync(account, AllegroLogType.Catalog, AllegroLogLevel.Success, listedProduct is null ? $"{gtin} - No product found" : $"{gtin} - {listedProduct.Name} - ID: {listedProduct.Id} - {listedProduct.Category?.Id}", result.FormatDetails(), sku: gtin);
 
         return (listedProduct, null);
     }

@@ -1,13 +1,8 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
-using MelveVo.Core.Services.Common;
-using MelveVo.Core.System;
 using MelveVo.Plugin.Marketplace.Allegro.Domain;
 using MelveVo.Plugin.Marketplace.Allegro.Infrastructure;
-using MelveVo.Plugin.Marketplace.Allegro.Models.Api.Shipping;
-using MelveVo.Plugin.Marketplace.Allegro.Models.Rest;
-using MelveVo.Plugin.Marketplace.Allegro.Models.Rest.Misc;
-using MelveVo.Tools.NetApiClientGenerator;
+using LinqToDB;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.WebUtilities;
 using Newtonsoft.Json;

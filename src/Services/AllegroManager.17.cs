@@ -52,7 +52,7 @@ namespace MelveVo.Plugin.Marketplace.Allegro.Services
             return (categories, null);
         }
 
-        public virtual async Task<(IList<AllegroListItem>, string)> GetCarriersAsync(AllegroAccount account)
+        public virtual async Task<(IList<AllegroListItem> Carriers, string Error)> GetCarriersAsync(AllegroAccount account)
         {
             if (!AllegroAccountService.IsConnected(account))
                 return (new List<AllegroListItem>(), null);

@@ -71,7 +71,7 @@ public partial class AllegroManager
 
         var items = response.Data?.Categories?
             .Where(category => !string.IsNullOrWhiteSpace(category.Id))
-            .Select(category => new AllegroListItem(category.Id!, BuildCategoryLabel(category)))
+            .Select(category => new AllegroListItem(category.Id!, GetCategoryPath(category)))
             .ToList() ?? new List<AllegroListItem>();
 
         return (items, null);

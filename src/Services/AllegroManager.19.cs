@@ -26,7 +26,7 @@ public partial class AllegroManager
         if (!string.IsNullOrEmpty(licenseError))
             return (0, 0, 0, licenseError);
 
-        if (!await RunLock.WaitAsync(AllegroDefaults.ManualRunWait))
+        if (!await offerGate.WaitAsync(AllegroDefaults.ManualRunWait))
             return (0, 0, 0, "Allegro.Import.Busy");
 
         var linked = 0;
@@ -88,7 +88,7 @@ public partial class AllegroManager
 
                     if (!listingsBySku.TryGetValue(sku, out var listing))
                     {
-                        var (product, combination) = await FindProductBySkuAsync(account, sku);
+                        var (product, combination) = await GetProductAndCombinationByAllegroAccountIdAndSkuAsync(sku, account);
                         if (product is null || !await _storeMappingService.AuthorizeAsync(product, account.StoreId))
                         {
                             skipped++;
@@ -161,11 +161,11 @@ public partial class AllegroManager
         }
         finally
         {
-            RunLock.Release();
+            offerGate.Release();
         }
 
         await _logService.LogAsync(
-            account, AllegroLogType.OfferList, skipped > 0 ? AllegroLogLevel.Warning : AllegroLogLevel.Information,
+            account, AllegroLogType.Listing, skipped > 0 ? AllegroLogLevel.Warning : AllegroLogLevel.Success,
             $"Import from Allegro done: {linked} offer(s) linked, {alreadyLinked} already linked, {skipped} skipped.",
             skipNotice.Any() ? string.Join(Environment.NewLine, skipNotice.Take(1000)) : null);
 

@@ -18,13 +18,6 @@ public partial class AllegroManager
 {
     #region Fields
 
-    private readonly AllegroHttpClient _allegroHttpClient;
-    private readonly ICurrencyService _currencyService;
-    private readonly AllegroListingBuilder _listingBuilder;
-    private readonly AllegroListingService _listingService;
-    private readonly AllegroLogService _logService;
-    private readonly IRepository<ProductAttributeCombination> _productAttributeCombinationRepository;
-    private readonly IProductService _productService;
     private static readonly ConcurrentDictionary<int, DateTime> _lastCurrencyWarningUtcByAccountId = new();
     private static readonly ConcurrentDictionary<int, int> _priceQuantityOffsetsByAccountId = new();
 
@@ -140,12 +133,12 @@ public partial class AllegroManager
                         }
 
                         if (response.StatusCode == 202)
-                            listing.OperationId = CommonHelper.EnsureMaximumLength(AllegroHttpClient.ParseOperationLocation(response.Location).operationId, 100);
+                            listing.OperationId = CommonHelper.EnsureMaximumLength(AllegroHttpClient.ParseOperationLocation(response.Location).OperationId, 100);
 
                         if (activateOffer)
                         {
                             listing.Status = AllegroListingStatus.Submitted;
-                            await _logService.LogAsync(account, AllegroLogType.PriceQuantity, AllegroLogLevel.Information, $"SKU {listing.Sku}, offer {listing.OfferId}: reactivated with quantity {quantity}.", response.FormatDetails(), 0, listing.ProductId, listing.Sku);
+                            await _logService.LogAsync(account, AllegroLogType.PriceQuantity, AllegroLogLevel.Success, $"SKU {listing.Sku}, offer {listing.OfferId}: reactivated with quantity {quantity}.", response.FormatDetails(), 0, listing.ProductId, listing.Sku);
                         }
 
                         await _listingService.UpdateListingAsync(listing);

@@ -60,7 +60,7 @@ public partial class AllegroManager
         else if (shippingResponse.Data == null || shippingResponse.Data.ShippingRates?.Any() != true)
             warning = "Account.Errors.ShippingMethodsMissing";
 
-        await _logService.LogAsync(account, AllegroLogType.Connection, AllegroLogLevel.Info,
+        await _logService.LogAsync(account, AllegroLogType.Connection, AllegroLogLevel.Success,
             $"Account.Errors.ConnectionSucceeded: {meResponse.Data?.Login}, " +
             $"Admin.Marketplace.Allegro.Accounts.Fields.Marketplace: {account.MarketplaceId}, " +
             $"Admin.Marketplace.Allegro.Accounts.Fields.Currency: {account.CurrencyCode}",

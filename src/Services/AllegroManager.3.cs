@@ -137,7 +137,7 @@ public partial class AllegroManager
         {
             if (!string.IsNullOrEmpty(context.Gtin))
             {
-                (context.CatalogProduct, var catalogSearchError) = await FindCatalogProductAsync(account, context.Gtin);
+                (context.CatalogProduct, var catalogSearchError) = await FindProductByGtinAsync(account, context.Gtin);
                 if (!string.IsNullOrEmpty(catalogSearchError))
                 {
                     await FailListingAsync(account, listing, catalogSearchError);
@@ -152,7 +152,7 @@ public partial class AllegroManager
             {
                 // With the default match mode a new offer without a catalog product is postponed until
                 // the card can be resolved automatically
-                if (settings.ProductMatchMode == AllegroProductMatchMode.SetActiveWithoutMatch)
+                if (settings.ProductMatchMode == ProductMatchMode.EanOnly)
                 {
                     await SkipListingAsync(account, listing, T("Allegro.Synchronize.AwaitingCardMatch"));
                     return null;
@@ -253,7 +253,7 @@ public partial class AllegroManager
                 successMessage += $" {T("Allegro.Synchronize.PublicationPending")}";
 
             await _logService.LogAsync(account, AllegroLogType.Listing,
-                string.IsNullOrEmpty(listing.LastError) ? AllegroLogLevel.Information : AllegroLogLevel.Warning,
+                string.IsNullOrEmpty(listing.LastError) ? AllegroLogLevel.Success : AllegroLogLevel.Warning,
                 string.IsNullOrEmpty(listing.LastError) ? successMessage : $"{successMessage} {listing.LastError}",
                 response.FormatDetails(), productId: listing.ProductId, sku: listing.Sku);
             return true;
@@ -311,7 +311,7 @@ public partial class AllegroManager
         listing.SubmittedOnUtc = utcNow;
         await _listingService.UpdateListingAsync(listing);
 
-        await _logService.LogAsync(account, AllegroLogType.Listing, AllegroLogLevel.Information,
+        await _logService.LogAsync(account, AllegroLogType.Listing, AllegroLogLevel.Success,
             $"{T("Allegro.Synchronize.Product")} {listing.Sku} - {T("Allegro.Synchronize.OfferUpdated")} {listing.OfferId}.{(patchResponse.StatusCode == 202 ? $" {T("Allegro.Synchronize.ChangesPending")}" : string.Empty)}",
             patchResponse.FormatDetails(), productId: listing.ProductId, sku: listing.Sku);
 

@@ -102,7 +102,7 @@ public partial class AllegroManager
         if (previousStatus != listing.Status || (hasError && listing.Status == AllegroListingStatus.Inactive))
         {
             var ended = string.IsNullOrEmpty(listing.EndedBy) ? string.Empty : $"; ended by {listing.EndedBy}";
-            await _logService.LogAsync(account, AllegroLogType.Listing, hasError ? AllegroLogLevel.Warning : AllegroLogLevel.Information, $"Product {listing.Sku}: offer {listing.OfferId} is {listing.PublicationStatus}{ended}{(hasError ? $"; {listing.LastError}" : string.Empty)}", response.FormatDetails(), 0, listing.ProductId, listing.Sku);
+            await _logService.LogAsync(account, AllegroLogType.Listing, hasError ? AllegroLogLevel.Warning : AllegroLogLevel.Success, $"Product {listing.Sku}: offer {listing.OfferId} is {listing.PublicationStatus}{ended}{(hasError ? $"; {listing.LastError}" : string.Empty)}", response.FormatDetails(), 0, listing.ProductId, listing.Sku);
         }
 
         return null;
@@ -186,7 +186,7 @@ public partial class AllegroManager
     public virtual async Task<AllegroRunResult> UploadListingsAsync(int? accountId = null, bool waitForRun = false)
     {
         var result = new AllegroRunResult();
-        if (!await a.WaitAsync(waitForRun ? AllegroDefaults.ManualRunWait : TimeSpan.Zero))
+        if (!await offerGate.WaitAsync(waitForRun ? AllegroDefaults.ManualRunWait : TimeSpan.Zero))
         {
             result.IsBusy = true;
             return result;
@@ -229,13 +229,13 @@ public partial class AllegroManager
                     var utcNow = DateTime.UtcNow;
                     var limit = Math.Max(1, settings.ListingsPerRun);
                     var listings = await _listingService.GetListingsToUploadAsync(account.Id, utcNow, limit);
-                    await UploadListingRowsAsync(account, listings, true, result);
+                    await SynchronizeListingsAsync(account, listings, true, result);
 
                     //changed listings use the rest of the limit
                     if (listings.Count < limit)
                     {
                         listings = await _listingService.GetChangedListingsAsync(account.Id, limit - listings.Count);
-                        await UploadListingRowsAsync(account, listings, false, result);
+                        await SynchronizeListingsAsync(account, listings, false, result);
                     }
 
                     //check active listings changed on Allegro's side
@@ -252,7 +252,7 @@ public partial class AllegroManager
         }
         finally
         {
-            _ = a.Release();
+            _ = offerGate.Release();
         }
 
         return result;

@@ -56,7 +56,7 @@ namespace MelveVo.Plugin.Marketplace.Allegro.Services
                 return result;
             }
 
-            if (!await a.WaitAsync(AllegroDefaults.ManualRunWait))
+            if (!await offerGate.WaitAsync(AllegroDefaults.ManualRunWait))
             {
                 result.IsBusy = true;
                 return result;
@@ -72,12 +72,12 @@ namespace MelveVo.Plugin.Marketplace.Allegro.Services
                         continue;
                     }
 
-                    await UploadListingRowsAsync(account, group, true, result);
+                    await SynchronizeListingsAsync(account, group, true, result);
                 }
             }
             finally
             {
-                a.Release();
+                offerGate.Release();
             }
 
             return result;

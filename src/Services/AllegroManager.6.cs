@@ -20,16 +20,16 @@ public partial class AllegroManager
         var offerId = lineItem.Offer?.Id?.Trim() ?? string.Empty;
 
         var listing = await _listingService.GetListingBySkuAsync(account.Id, sku);
-        var byListing = await FindListingProductAsync(listing);
+        var byListing = await GetListingProductAsync(listing);
         if (byListing.Product != null)
             return byListing;
 
-        var byNopSku = await FindProductBySkuAsync(account, sku);
+        var byNopSku = await GetProductAndCombinationByAllegroAccountIdAndSkuAsync(sku, account);
         if (byNopSku.Product != null)
             return byNopSku;
 
         listing = await _listingService.GetListingByOfferIdAsync(account.Id, offerId);
-        var byOfferListing = await FindListingProductAsync(listing);
+        var byOfferListing = await GetListingProductAsync(listing);
         if (byOfferListing.Product != null)
             return byOfferListing;
 
@@ -57,7 +57,7 @@ public partial class AllegroManager
                     : lineItem.Offer.Name.Trim();
                 var product = CreateUnpublishedProduct(productSku, name, Math.Round(ParseAmount(lineItem.Price), 2));
                 await _productService.InsertProductAsync(product);
-                await _logService.LogAsync(account, AllegroLogType.Product, AllegroLogLevel.Warning,
+                await _logService.LogAsync(account, AllegroLogType.OrderImport, AllegroLogLevel.Warning,
                     $"Created unpublished product for Allegro offer {offerId}, SKU {sku}, name {name}.",
                     null, 0, product.Id, sku);
                 return (product, null);
@@ -88,7 +88,7 @@ public partial class AllegroManager
         };
     }
 
-    protected virtual async Task<AllegroOrder> SaveOrderRecordAsync(AllegroAccount account, AllegroOrder record, CheckoutForm form, AllegroOrderImportStatus importStatus, int orderId, AllegroTrackingStatus trackingStatus, string error)
+    protected virtual async Task<AllegroOrder> SaveOrderRecordAsync(AllegroAccount account, AllegroOrder record, CheckoutForm form, AllegroOrderImportStatus importStatus, int orderId, AllegroTrackingStatus trackingStatus, string error = null)
     {
         var now = DateTime.UtcNow;
         var isNew = record == null;

@@ -75,18 +75,18 @@ public partial class AllegroManager
                 {
                     await _orderProcessingService.CancelOrderAsync(order, notifyCustomer: true);
                     await AddOrderNoteAsync(order.Id, "Zamówienie anulowane na Allegro.");
-                    await _logService.LogAsync(account, AllegroLogType.Webhook, AllegroLogLevel.Information, $"Zamówienie Allegro {record.CheckoutFormId} anulowane -> Zalletro {order.CustomOrderNumber}.", orderId: order.Id, checkoutFormId: record.CheckoutFormId);
+                    await _logService.LogAsync(account, AllegroLogType.OrderImport, AllegroLogLevel.Success, $"Zamówienie Allegro {record.CheckoutFormId} anulowane -> Zalletro {order.CustomOrderNumber}.", orderId: order.Id, sku: record.CheckoutFormId);
                 }
                 catch (Exception exception)
                 {
                     await AddOrderNoteAsync(order.Id, $"Anulowanie zamówienia na Allegro nie powiodło się: {exception.Message}");
-                    await _logService.LogAsync(account, AllegroLogType.Webhook, AllegroLogLevel.Warning, $"Zamówienie Allegro {record.CheckoutFormId} -> Zalletro {order.CustomOrderNumber}: nie anulowano: {exception.Message}", exception.ToString(), order.Id, checkoutFormId: record.CheckoutFormId);
+                    await _logService.LogAsync(account, AllegroLogType.OrderImport, AllegroLogLevel.Warning, $"Zamówienie Allegro {record.CheckoutFormId} -> Zalletro {order.CustomOrderNumber}: nie anulowano: {exception.Message}", exception.ToString(), order.Id, sku: record.CheckoutFormId);
                 }
             }
             else
             {
                 await AddOrderNoteAsync(order.Id, "Zamówienie anulowane na Allegro. Sprawdź reklamację lub zwrot, ponieważ zamówienie w sklepie już zostało wysłane lub zwrócone.");
-                await _logService.LogAsync(account, AllegroLogType.Webhook, AllegroLogLevel.Warning, $"Zamówienie Allegro {record.CheckoutFormId} -> Zalletro {order.CustomOrderNumber}: anulowane na Allegro, ale jest już wysłane/zwrócone.", orderId: order.Id, checkoutFormId: record.CheckoutFormId);
+                await _logService.LogAsync(account, AllegroLogType.OrderImport, AllegroLogLevel.Warning, $"Zamówienie Allegro {record.CheckoutFormId} -> Zalletro {order.CustomOrderNumber}: anulowane na Allegro, ale jest już wysłane/zwrócone.", orderId: order.Id, sku: record.CheckoutFormId);
             }
 
             return;
@@ -99,7 +99,7 @@ public partial class AllegroManager
             await _orderService.UpdateOrderAsync(order);
             record.TrackingStatus = AllegroTrackingStatus.NotRequired;
             await AddOrderNoteAsync(order.Id, "Zamówienie oznaczone jako wysłane zgodnie z fulfillment status w Allegro.");
-            await _logService.LogAsync(account, AllegroLogType.Webhook, AllegroLogLevel.Information, $"Zamówienie Allegro {record.CheckoutFormId}: zaktualizowano shipping status z fulfillment.status={form.Fulfillment?.Status} -> Zalletro {order.CustomOrderNumber}.", orderId: order.Id, checkoutFormId: record.CheckoutFormId);
+            await _logService.LogAsync(account, AllegroLogType.OrderImport, AllegroLogLevel.Success, $"Zamówienie Allegro {record.CheckoutFormId}: zaktualizowano shipping status z fulfillment.status={form.Fulfillment?.Status} -> Zalletro {order.CustomOrderNumber}.", orderId: order.Id, sku: record.CheckoutFormId);
         }
 
         if (fulfillmentChanged && string.Equals(form.Fulfillment?.Status, AllegroDefaults.FulfillmentReturned, StringComparison.InvariantCultureIgnoreCase))

@@ -125,7 +125,7 @@ public partial class AllegroManager
                 detail = detailResponse.Data;
             }
 
-            record = await CreateOrderAsync(account, detail, record);
+            record = await ProcessOrderAsync(account, detail, record);
 
             if (record.ImportStatus == AllegroOrderImportStatus.Skipped)
             {
@@ -308,7 +308,7 @@ public partial class AllegroManager
     {
         var result = new AllegroRunResult();
 
-        if (!await c.WaitAsync(waitForRun ? AllegroDefaults.ManualRunWait : TimeSpan.Zero))
+        if (!await orderGate.WaitAsync(waitForRun ? AllegroDefaults.ManualRunWait : TimeSpan.Zero))
         {
             result.IsBusy = true;
 
@@ -352,7 +352,7 @@ public partial class AllegroManager
         }
         finally
         {
-            c.Release();
+            orderGate.Release();
         }
 
         return result;
@@ -414,8 +414,8 @@ public partial class AllegroManager
             var order = await _orderService.GetOrderByIdAsync(record.OrderId);
             if (order != null)
             {
-                await ScrubAddressAsync(order.BillingAddressId);
-                await ScrubAddressAsync(order.ShippingAddressId);
+                await AnonymizeAddressAsync(order.BillingAddressId);
+                await AnonymizeAddressAsync(order.ShippingAddressId);
             }
 
             //wyczyszczone - nie powtarzaj w kolejnych przebiegach
@@ -423,7 +423,7 @@ public partial class AllegroManager
             await _allegroOrderService.UpdateAsync(record);
         }
 
-        await _logService.LogAsync(null, AllegroLogType.PiiCleanup, AllegroLogLevel.Information,
+        await _logService.LogAsync(null, AllegroLogType.Maintenance, AllegroLogLevel.Success,
             $"Deleted personal data of {records.Count} orders older than {settings.PiiRetentionDays} days.", null, 0, 0, null);
     }
 

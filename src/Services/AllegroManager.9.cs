@@ -13,7 +13,7 @@ public partial class AllegroManager
     public virtual async Task<AllegroRunResult> SyncPriceQuantityAsync(int? accountId = null, bool waitForRun = false)
     {
         var result = new AllegroRunResult();
-        if (!await d.WaitAsync(waitForRun ? AllegroDefaults.ManualRunWait : TimeSpan.Zero))
+        if (!await syncGate.WaitAsync(waitForRun ? AllegroDefaults.ManualRunWait : TimeSpan.Zero))
         {
             result.IsBusy = true;
             return result;
@@ -42,7 +42,7 @@ public partial class AllegroManager
                         continue;
                     }
 
-                    await SyncAccountPriceQuantityAsync(account, null, Math.Max(1, settings.PriceQuantityPerRun), false, result);
+                    await RunPriceQuantityForAccountAsync(account, null, Math.Max(1, settings.PriceQuantityPerRun), false, result);
                 }
                 catch (Exception ex)
                 {
@@ -55,7 +55,7 @@ public partial class AllegroManager
         }
         finally
         {
-            d.Release();
+            syncGate.Release();
         }
     }
 
@@ -77,7 +77,7 @@ public partial class AllegroManager
             .ToList();
         result.Skipped = listingIds.Count - listings.Count;
 
-        if (!await d.WaitAsync(AllegroDefaults.ManualRunWait))
+        if (!await syncGate.WaitAsync(AllegroDefaults.ManualRunWait))
         {
             result.IsBusy = true;
             return result;
@@ -93,14 +93,14 @@ public partial class AllegroManager
                     continue;
                 }
 
-                await SyncAccountPriceQuantityAsync(account, accountListings, accountListings.Count, true, result);
+                await RunPriceQuantityForAccountAsync(account, accountListings, accountListings.Count, true, result);
             }
 
             return result;
         }
         finally
         {
-            d.Release();
+            syncGate.Release();
         }
     }
 

@@ -33,6 +33,8 @@ using Nop.Services.Media;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using System;
+using Microsoft.AspNetCore.Http;
+using Nop.Core.Infrastructure;
 
 namespace MelveVo.Plugin.Marketplace.Allegro.Services;
 
@@ -373,7 +375,7 @@ public partial class AllegroManager
 
         await _accountService.UpdateAuthorizationAsync(account.Id, result.Data.RefreshToken, result.Data.ExpiresAt);
 
-        await _logService.LogAsync(account, AllegroLogType.Connection, AllegroLogLevel.Info,
+        await _logService.LogAsync(account, AllegroLogType.Connection, AllegroLogLevel.Success,
             $"Authorized Allegro access, refresh token expires: {result.Data.ExpiresAt:yyyy-MM-dd HH:mm}");
 
         return null;
@@ -394,7 +396,7 @@ public partial class AllegroManager
 
         var infoText = $"Connecting to Allegro.pl was successful. Token expitation time: {account.TokenExpiresAt:yyyy-MM-dd HH:mm}";
 
-        await _logService.LogAsync(account, AllegroLogType.Connection, AllegroLogLevel.Info, infoText);
+        await _logService.LogAsync(account, AllegroLogType.Connection, AllegroLogLevel.Success, infoText);
 
         return (account.Name, null, infoText);
     }
@@ -452,46 +454,6 @@ public partial class AllegroManager
         }
 
         return result;
-    }
-
-    /// <summary>
-    /// Gets delivery services (carriers) available to the account seller.
-    /// </summary>
-    public virtual async Task<(IList<AllegroListItem> carriers, string error)> GetCarriersAsync(AllegroAccount account)
-    {
-        var error = await EnsureConnectionAsync(account, AllegroLogType.Connection);
-        if (!string.IsNullOrEmpty(error))
-            return (null, error);
-
-        var deliveryServicesResponse = await _allegroHttpClient.GetDeliveryServicesAsync(account);
-        if (!deliveryServicesResponse.IsSuccess)
-            return (null, FormatError(deliveryServicesResponse.Error));
-
-        return (deliveryServicesResponse.Data
-            .Select(service => new AllegroListItem { Id = service.Id, Name = service.Name })
-            .OrderBy(service => service.Name)
-            .ToList(), null);
-    }
-
-    /// <summary>
-    /// Gets a subset of categories for the given parent category (all root categories when parentId is empty).
-    /// </summary>
-    public virtual async Task<(IList<CategoryItem> categories, string error)> GetCategoriesAsync(AllegroAccount account,
-        string parentId)
-    {
-        var error = await EnsureConnectionAsync(account, AllegroLogType.Catalog);
-        if (!string.IsNullOrEmpty(error))
-            return (null, error);
-
-        var categoriesResponse = await _allegroHttpClient.GetCategoriesAsync(account, parentId);
-        if (!categoriesResponse.IsSuccess || categoriesResponse.Data == null)
-        {
-            await _logService.LogAsync(account, AllegroLogType.Catalog, AllegroLogLevel.Error,
-                $"Unable to load categories for parent {parentId ?? "(root)"}: {FormatError(categoriesResponse.Error)}");
-            return (null, FormatError(categoriesResponse.Error) ?? "Unable to load categories");
-        }
-
-        return (categoriesResponse.Data.Categories ?? new List<CategoryItem>(), null);
     }
 
     /// <summary>
@@ -614,7 +576,7 @@ public partial class AllegroManager
     /// <summary>
     /// Converts API errors to a readable text, expanding category parameter ids into names where possible.
     /// </summary>
-    protected static string FormatErrors(IList<ApiError> errors, IList<CategoryParameter> parameters)
+    protected static string FormatErrors(IList<ApiError> errors, IList<CategoryParameter> parameters = null)
     {
         if (errors?.Any() != true)
             return null;
@@ -637,6 +599,274 @@ public partial class AllegroManager
 
                 return result;
             }));
+    }
+
+        #endregion
+
+    #region Listing queue and offers
+
+    /// <summary>
+    /// Regular expression of the key part that precedes a combination identifier in a generated seller sku
+    /// </summary>
+    public const string CombinationSkuPrefix = ".+-";
+
+    /// <summary>
+    /// Current HTTP context
+    /// </summary>
+    protected static HttpContext HttpContext => EngineContext.Current.Resolve<IHttpContextAccessor>().HttpContext;
+
+    /// <summary>
+    /// Gets a locale resource
+    /// </summary>
+    protected static string T(string resourceKey) =>
+        EngineContext.Current.Resolve<ILocalizationService>().GetResourceAsync(resourceKey).GetAwaiter().GetResult();
+
+    /// <summary>
+    /// Amounts of an imported order: the order currency rate and the first tax rate found on its items
+    /// </summary>
+    public struct CurrencyState
+    {
+        public decimal currencyRate;
+        public decimal? firstRate;
+    }
+
+    protected static decimal AddWithRounding(decimal amount, ref decimal currencyRate)
+    {
+        var state = new CurrencyState { currencyRate = currencyRate };
+        return Math.Round(ConvertToStoreCurrency(amount, ref state), 2);
+    }
+
+    protected static decimal AddExclTaxWithRounding(decimal amount, ref decimal? firstRate)
+    {
+        var state = new CurrencyState { firstRate = firstRate };
+        return Math.Round(ExcludeTax(amount, ref state), 2);
+    }
+
+    protected static string FormatError(string error) => string.IsNullOrWhiteSpace(error) ? null : error.Trim();
+
+    /// <summary>
+    /// Converts API errors to the JSON stored with the listing (null when there are none)
+    /// </summary>
+    protected static string SerializeIssues(IList<ApiError> errors, IList<CategoryParameter> parameters = null)
+    {
+        if (errors?.Any() != true)
+            return null;
+
+        return CommonHelper.EnsureMaximumLength(JsonConvert.SerializeObject(errors.Select(error => new
+        {
+            error.Code,
+            Message = AllegroHttpClient.FormatError(error),
+            Parameter = parameters?.FirstOrDefault(parameter => error.Metadata?["offendingProperties"]?.ToString()
+                .Contains(parameter.Id, StringComparison.InvariantCulture) == true)?.Name
+        }), Formatting.None), 4000);
+    }
+
+    /// <summary>
+    /// Copies the offer state returned by Allegro to the listing
+    /// </summary>
+    protected static void ApplyOffer(AllegroListing listing, ProductOfferResponse offer)
+    {
+        if (offer == null)
+            return;
+
+        listing.OfferId = offer.Id ?? listing.OfferId;
+        listing.PublicationStatus = offer.Publication?.Status ?? listing.PublicationStatus;
+        listing.EndedBy = offer.Publication?.EndedBy;
+        listing.AllegroCategoryId = offer.Category?.Id ?? listing.AllegroCategoryId;
+        var catalogProductId = offer.ProductSet?.FirstOrDefault()?.Product?.Id;
+        if (!string.IsNullOrEmpty(catalogProductId))
+            listing.CatalogProductId = CommonHelper.EnsureMaximumLength(catalogProductId, 100);
+        listing.LastError = CommonHelper.EnsureMaximumLength(FormatErrors(offer.Validation?.Errors, null), 4000);
+        listing.LastIssues = SerializeIssues(offer.Validation?.Errors);
+    }
+
+    protected static bool IsSkippedProductMarker(AllegroListing listing)
+    {
+        return listing?.Status == AllegroListingStatus.Skipped && string.IsNullOrEmpty(listing.OfferId)
+            && listing.LastError?.StartsWith(AllegroDefaults.SkippedProductMarkerPrefix, StringComparison.InvariantCulture) == true;
+    }
+
+    /// <summary>
+    /// Prepares a removed listing for a new offer
+    /// </summary>
+    protected static void ResetRemovedListing(AllegroListing listing)
+    {
+        if (listing.Status != AllegroListingStatus.Removed)
+            return;
+
+        listing.OfferId = null;
+        listing.OperationId = null;
+        listing.PublicationStatus = null;
+        listing.EndedBy = null;
+        listing.DataHash = null;
+        listing.LastPrice = null;
+        listing.LastQuantity = null;
+    }
+
+    /// <summary>
+    /// Marks a listing that cannot be published as skipped
+    /// </summary>
+    protected virtual async Task SkipListingAsync(AllegroAccount account, AllegroListing listing, string reason)
+    {
+        listing.Status = AllegroListingStatus.Skipped;
+        listing.LastError = CommonHelper.EnsureMaximumLength(AllegroDefaults.SkippedProductMarkerPrefix + reason, 4000);
+        listing.NextAttemptOnUtc = null;
+        listing.SubmittedOnUtc = DateTime.UtcNow;
+        await _listingService.UpdateListingAsync(listing);
+
+        await _logService.LogAsync(account, AllegroLogType.Listing, AllegroLogLevel.Warning,
+            $"Product {listing.Sku} skipped: {reason}", productId: listing.ProductId, sku: listing.Sku);
+    }
+
+    /// <summary>
+    /// Records a failed upload; the listing is retried on the delay schedule until the attempts run out
+    /// </summary>
+    protected virtual async Task FailListingAsync(AllegroAccount account, AllegroListing listing, string error,
+        string issues = null, string details = null)
+    {
+        var settings = await LoadSettingsAsync();
+        listing.Attempts++;
+        listing.LastError = CommonHelper.EnsureMaximumLength(error, 4000);
+        listing.LastIssues = issues;
+        listing.SubmittedOnUtc = DateTime.UtcNow;
+        if (listing.Attempts >= Math.Max(1, settings.MaxAttempts))
+        {
+            listing.Status = AllegroListingStatus.Abandoned;
+            listing.NextAttemptOnUtc = null;
+        }
+        else
+        {
+            listing.Status = AllegroListingStatus.Error;
+            listing.NextAttemptOnUtc = DateTime.UtcNow.Add(GetRetryDelay(listing.Attempts));
+        }
+
+        await _listingService.UpdateListingAsync(listing);
+
+        await _logService.LogAsync(account, AllegroLogType.Listing, AllegroLogLevel.Error,
+            $"Product {listing.Sku}: {error}", details, productId: listing.ProductId, sku: listing.Sku);
+    }
+
+    /// <summary>
+    /// Deletes an offer that was never published
+    /// </summary>
+    protected virtual async Task<(bool Success, int StatusCode, string Error, string Details)> DeleteOfferAsync(
+        AllegroAccount account, AllegroListing listing)
+    {
+        var response = await _allegroHttpClient.DeleteOfferAsync(account, listing.OfferId);
+        return (response.IsSuccess, response.StatusCode, response.Error, response.FormatDetails());
+    }
+
+    /// <summary>
+    /// Ends a published offer
+    /// </summary>
+    protected virtual async Task<(bool Success, int StatusCode, string Error, string Details)> EndProductOfferAsync(
+        AllegroAccount account, AllegroListing listing)
+    {
+        var response = await _allegroHttpClient.UpdateProductOfferAsync(account, listing.OfferId,
+            new ProductOfferRequest { Publication = new OfferPublication { Status = AllegroDefaults.PublicationEnded } });
+        return (response.IsSuccess, response.StatusCode, response.Error, response.FormatDetails());
+    }
+
+    /// <summary>
+    /// Adds listings of a product (one per attribute combination) to the queue of an account
+    /// </summary>
+    /// <param name="manual">Whether the administrator asked for it; an automatic run marks an ineligible product as skipped</param>
+    protected virtual async Task<(IList<AllegroListing> Listings, IList<string> Errors)> EnqueueProductAsync(AllegroAccount account,
+        Product product, bool manual)
+    {
+        var listings = new List<AllegroListing>();
+        var errors = new List<string>();
+        var reason = await GetIneligibilityReasonAsync(account, product);
+        var combinations = await _productAttributeCombinationRepository.Table
+            .Where(combination => combination.ProductId == product.Id).OrderBy(combination => combination.Id).ToListAsync();
+        foreach (var combination in combinations.Any() ? combinations : new List<ProductAttributeCombination> { null })
+        {
+            var listing = await _listingService.GetListingAsync(account.Id, product.Id, combination?.Id ?? 0);
+            if (!string.IsNullOrEmpty(reason))
+            {
+                if (manual)
+                {
+                    errors.Add($"{product.Name}: {reason}");
+                    break;
+                }
+
+                if (listing != null)
+                    continue;
+            }
+
+            if (IsSkippedProductMarker(listing) && string.IsNullOrEmpty(reason))
+            {
+                await _listingService.DeleteListingAsync(listing);
+                listing = null;
+            }
+
+            var sku = _listingBuilder.GetSku(account, product, combination);
+            if (string.IsNullOrEmpty(sku))
+            {
+                errors.Add($"{product.Name}: no product key value for the SKU");
+                continue;
+            }
+
+            var now = DateTime.UtcNow;
+            if (listing == null)
+            {
+                listing = new AllegroListing
+                {
+                    AccountId = account.Id,
+                    ProductId = product.Id,
+                    CombinationId = combination?.Id ?? 0,
+                    Sku = CommonHelper.EnsureMaximumLength(sku, AllegroDefaults.MaxExternalIdLength),
+                    Status = AllegroListingStatus.Pending,
+                    CreatedOnUtc = now,
+                    UpdatedOnUtc = now
+                };
+                await _listingService.InsertListingAsync(listing);
+
+                if (!string.IsNullOrEmpty(reason))
+                {
+                    await SkipListingAsync(account, listing, reason);
+                    continue;
+                }
+            }
+            else if (listing.Status is AllegroListingStatus.Removed or AllegroListingStatus.Skipped or AllegroListingStatus.Abandoned)
+            {
+                ResetRemovedListing(listing);
+                listing.Status = AllegroListingStatus.Pending;
+                listing.Attempts = 0;
+                listing.NextAttemptOnUtc = null;
+                listing.LastError = null;
+                await _listingService.UpdateListingAsync(listing);
+            }
+
+            listings.Add(listing);
+        }
+
+        return (listings, errors);
+    }
+
+    /// <summary>
+    /// Queues the store's products that have no listing yet on an account in automatic mode
+    /// </summary>
+    protected virtual async Task EnqueueAutomaticAsync(AllegroAccount account)
+    {
+        var products = await _productRepository.Table
+            .Where(product => !product.Deleted && product.Published && product.ProductType == ProductType.SimpleProduct)
+            .OrderBy(product => product.Id).ToListAsync();
+        var queued = 0;
+        foreach (var product in products)
+        {
+            if (queued >= AllegroDefaults.AutoEnqueuePerRun)
+                break;
+
+            if ((await _listingService.GetListingsByProductAsync(product.Id, account.Id)).Any())
+                continue;
+
+            var (listings, _) = await EnqueueProductAsync(account, product, false);
+            queued += listings.Count;
+        }
+
+        if (queued > 0)
+            await _logService.LogAsync(account, AllegroLogType.Listing, AllegroLogLevel.Success, $"{queued} product(s) queued automatically");
     }
 
     #endregion

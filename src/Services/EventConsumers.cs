@@ -121,10 +121,10 @@ public class EventConsumers : IConsumer<ShipmentSentEvent>, IConsumer<ShipmentTr
 
             var account = await _accountService.GetAccountByIdAsync(allegroOrder.AccountId);
 
-            await _logService.LogAsync(account, AllegroLogType.OrderSync, AllegroLogLevel.Information,
+            await _logService.LogAsync(account, AllegroLogType.OrderImport, AllegroLogLevel.Success,
                 "Order " + order.CustomOrderNumber + " cancelled, changes to Allegro order " +
                 allegroOrder.CheckoutFormId + " require additional manual steps", null,
-                entityId: order.Id, productId: 0, sku: allegroOrder.CheckoutFormId);
+                orderId: order.Id, productId: 0, sku: allegroOrder.CheckoutFormId);
         }
         catch (Exception exception)
         {
@@ -149,10 +149,10 @@ public class EventConsumers : IConsumer<ShipmentSentEvent>, IConsumer<ShipmentTr
             {
                 var account = await _accountService.GetAccountByIdAsync(group.Key);
 
-                await _logService.LogAsync(account, AllegroLogType.ProductSync, AllegroLogLevel.Information,
+                await _logService.LogAsync(account, AllegroLogType.Listing, AllegroLogLevel.Success,
                     "Marketplace product " + product.Name + " was deleted but " + group.Count() +
                     " offer(s) are still active on Allegro, use the \"End offer\" operation to remove them manually", null,
-                    entityId: 0, productId: product.Id, sku: group.First().Sku);
+                    orderId: 0, productId: product.Id, sku: group.First().Sku);
             }
         }
         catch (Exception exception)

@@ -47,7 +47,7 @@ public class AllegroCategoryPanelViewComponent : NopViewComponent
         if (!widgetZone.Equals(AdminWidgetZones.CategoryDetailsBlock) || additionalData is not CategoryModel categoryModel || categoryModel.Id == 0)
             return Content(string.Empty);
 
-        if (!await _permissionService.AuthorizeAsync(PluginPermissionProvider.ManageMarketplaceAllegro))
+        if (!await _permissionService.AuthorizeAsync(AllegroPermissionProvider.ManageAllegro))
             return Content(string.Empty);
 
         var category = await _categoryService.GetCategoryByIdAsync(categoryModel.Id);

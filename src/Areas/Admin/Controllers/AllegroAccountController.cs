@@ -122,7 +122,7 @@ public class AllegroAccountController : BaseAdminController
 		var noneText = await _localizationService.GetResourceAsync("Admin.Common.None");
 		var selectText = await _localizationService.GetResourceAsync("Admin.Common.Select");
 
-		var lists = account is null ? new AllegroAccountLists() : await _allegroManager.GetAccountListsAsync(account);
+		var lists = account is null ? new AllegroAccountLists() : await _allegroManager.PrepareAllegroAccountLists(account);
 
 		FillList(model.AvailableShippingRates, lists.ShippingRates, model.ShippingRatesId, selectText);
 		FillList(model.AvailableReturnPolicies, lists.ReturnPolicies, model.ReturnPolicyId, selectText);
@@ -519,7 +519,7 @@ public class AllegroAccountController : BaseAdminController
 		if (account is null)
 			return RedirectToAction(nameof(List));
 
-		var (authorizationUrl, error) = await _allegroManager.StartAuthorizationAsync(account);
+		var (authorizationUrl, error) = await _allegroManager.CreateAuthorizationLinkAsync(account);
 		if (!string.IsNullOrEmpty(error))
 		{
 			_notificationService.ErrorNotification(string.Format(await _localizationService.GetResourceAsync("MelveVo.Plugin.Marketplace.Allegro.Account.ConnectError"), error));
@@ -553,7 +553,7 @@ public class AllegroAccountController : BaseAdminController
 			return RedirectToAction(nameof(Edit), new { id = account.Id });
 		}
 
-		var connectionError = await _allegroManager.CompleteAuthorizationAsync(account, code);
+		var connectionError = await _allegroManager.ConnectOAuthAccountAsync(account, code);
 		if (!string.IsNullOrEmpty(connectionError))
 		{
 			_notificationService.ErrorNotification(string.Format(await _localizationService.GetResourceAsync("MelveVo.Plugin.Marketplace.Allegro.Account.ConnectError"), connectionError));
@@ -577,7 +577,7 @@ public class AllegroAccountController : BaseAdminController
 		if (account is null)
 			return Json(new { success = false, message = await _localizationService.GetResourceAsync("MelveVo.Plugin.Marketplace.Allegro.Account.Id.Empty") });
 
-		var (login, error, warning) = await _allegroManager.TestConnectionAsync(account);
+		var (login, error, warning) = await _allegroManager.SynchronizeAccountStatusAsync(account);
 		if (!string.IsNullOrEmpty(error))
 			return Json(new { success = false, message = string.Format(await _localizationService.GetResourceAsync("MelveVo.Plugin.Marketplace.Allegro.Account.TestConnection.Error"), error) });
 

@@ -152,7 +152,7 @@ public class AllegroCategoryMapController : BaseAdminController
             return Json(new { success = false, message = result });
         }
 
-        var (categories, error) = await _allegroManager.GetMatchingCategoriesAsync(account, name);
+        var (categories, error) = await _allegroManager.SearchCategoriesAsync(name, account);
         if (!string.IsNullOrEmpty(error))
         {
             return Json(new { success = false, message = error });
