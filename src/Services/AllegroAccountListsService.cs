@@ -31,6 +31,10 @@ public class AllegroAccountLists
     public List<AllegroListItem> Warranties { get; set; } = new();
     public List<AllegroListItem> ResponsibleProducers { get; set; } = new();
     public List<AllegroListItem> ResponsiblePersons { get; set; } = new();
+    public List<AllegroListItem> Categories { get; set; } = new();
+    public List<AllegroListItem> PaymentMethods { get; set; } = new();
+    public IList<AllegroListItem> Carriers { get; set; } = new List<AllegroListItem>();
+    public string Error { get; set; }
     /// <summary>
     /// Every list starts empty, so callers can add items without null checks.
     /// </summary>

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using MelveVo.Plugin.Marketplace.Allegro.Api;
 using MelveVo.Plugin.Marketplace.Allegro.Domain;
 using Nop.Core;
-using Nop.Core.Http;
 using Nop.Services.Configuration;
 
 #endregion

@@ -1,7 +1,5 @@
 using MelveVo.Plugin.Marketplace.Allegro.Api;
 using MelveVo.Plugin.Marketplace.Allegro.Domain;
-using MelveVo.Plugin.Marketplace.Allegro.Infrastructure.Cache;
-using MelveVo.Plugin.Marketplace.Allegro.Models;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;

@@ -2,7 +2,6 @@ using System.Globalization;
 using FluentValidation;
 using MelveVo.Plugin.Marketplace.Allegro.Api;
 using MelveVo.Plugin.Marketplace.Allegro.Domain;
-using MelveVo.Plugin.Marketplace.Allegro.Models;
 using Nop.Core;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;

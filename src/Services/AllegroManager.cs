@@ -394,7 +394,7 @@ public partial class AllegroManager
             return (account.Name, error, null);
         }
 
-        var infoText = $"Connecting to Allegro.pl was successful. Token expitation time: {account.TokenExpiresAt:yyyy-MM-dd HH:mm}";
+        var infoText = $"Connecting to Allegro.pl was successful. Token expitation time: {AllegroHttpClient.GetAccessTokenExpiresAt(account):yyyy-MM-dd HH:mm}";
 
         await _logService.LogAsync(account, AllegroLogType.Connection, AllegroLogLevel.Success, infoText);
 
@@ -539,7 +539,7 @@ public partial class AllegroManager
     /// <summary>
     /// Returns the reason why a product cannot be published (null when eligible).
     /// </summary>
-    protected virtual async Task<string> GetIneligibilityReasonAsync(AllegroAccount account, Product product)
+    public virtual async Task<string> GetIneligibilityReasonAsync(AllegroAccount account, Product product)
     {
         if (product == null || product.Deleted)
             return "Product was not found";

@@ -152,7 +152,7 @@ public class AllegroOrderService
         return await _orderRepository.Table
             .Where(order => order.ImportStatusId == (int)AllegroOrderImportStatus.Imported && order.OrderId > 0 &&
                 order.PiiDeletedOnUtc == null &&
-                (order.BoughtAtUtc != null ? order.BoughtAtUtc < olderThanUtc : order.CreatedOnUtc < olderThanUtc))
+                (order.BoughtAtUtc != null && order.BoughtAtUtc < olderThanUtc || order.BoughtAtUtc == null && order.CreatedOnUtc < olderThanUtc))
             .OrderBy(order => order.Id)
             .Take(Math.Max(limit, 0))
             .ToListAsync();

@@ -1,0 +1,49 @@
+// Stands in for nopCommerce's Nop.Services.Events (event consumers and the event publisher).
+using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Events;
+using Nop.Services.Logging;
+
+namespace Nop.Services.Events;
+
+/// <summary>
+/// Handles events of one type; every registered consumer of an event is called when it is published
+/// </summary>
+public partial interface IConsumer<T>
+{
+    Task HandleEventAsync(T eventMessage);
+}
+
+/// <summary>
+/// Resolves every IConsumer&lt;TEvent&gt; registered in the current scope and awaits each one in turn;
+/// a failing consumer is logged and the others still run
+/// </summary>
+public partial class EventPublisher : IEventPublisher
+{
+    protected readonly IServiceProvider _serviceProvider;
+
+    public EventPublisher(IServiceProvider serviceProvider)
+    {
+        _serviceProvider = serviceProvider;
+    }
+
+    public virtual async Task PublishAsync<TEvent>(TEvent @event)
+    {
+        var consumers = _serviceProvider.GetServices<IConsumer<TEvent>>().ToList();
+
+        foreach (var consumer in consumers)
+        {
+            try
+            {
+                await consumer.HandleEventAsync(@event);
+            }
+            catch (Exception exception)
+            {
+                var logger = _serviceProvider.GetService<ILogger>();
+                if (logger == null)
+                    throw;
+
+                await logger.ErrorAsync($"Event consumer {consumer.GetType().FullName} failed: {exception.Message}", exception);
+            }
+        }
+    }
+}
