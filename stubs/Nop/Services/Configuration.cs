@@ -63,6 +63,9 @@ public partial class SettingService : ISettingService
         if (value == null)
             return string.Empty;
 
+        if (value is DateTime dateTime)
+            return dateTime.ToString("O", CultureInfo.InvariantCulture);
+
         if (IsConvertible(type))
             return TypeDescriptor.GetConverter(Nullable.GetUnderlyingType(type) ?? type).ConvertToInvariantString(value);
 
@@ -79,6 +82,9 @@ public partial class SettingService : ISettingService
 
             return underlying != null || !type.IsValueType ? null : Activator.CreateInstance(type);
         }
+
+        if ((underlying ?? type) == typeof(DateTime))
+            return DateTime.Parse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
 
         if (IsConvertible(type))
             return TypeDescriptor.GetConverter(underlying ?? type).ConvertFromInvariantString(value);

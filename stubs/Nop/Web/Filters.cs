@@ -1,5 +1,6 @@
 // Stands in for nopCommerce's MVC filters: CheckPermission (Nop.Web.Framework.Mvc.Filters), ParameterBasedOnFormName
 // and FormValueRequired (Nop.Web.Framework.Controllers).
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Abstractions;
 using Microsoft.AspNetCore.Mvc.ActionConstraints;
@@ -38,7 +39,7 @@ namespace Nop.Web.Framework.Mvc.Filters
                     return;
             }
 
-            context.Result = new ForbidResult();
+            context.Result = new StatusCodeResult(StatusCodes.Status403Forbidden);
         }
     }
 }

@@ -1,6 +1,7 @@
 using FluentValidation;
 using MelveVo.Plugin.Marketplace.Allegro.Areas.Admin.Factories;
 using MelveVo.Plugin.Marketplace.Allegro.Areas.Admin.Models;
+using MelveVo.Plugin.Marketplace.Allegro.Domain;
 using MelveVo.Plugin.Marketplace.Allegro.Services;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;

@@ -56,7 +56,7 @@ public class AllegroModelFactory
         {
             var text = GetAccountDisplayName(account);
             if (!account.Active)
-                text = $"{text} ({inactive}";
+                text = $"{text} ({inactive})";
 
             items.Add(new SelectListItem(text, account.Id.ToString(), account.Id == accountId));
         }

@@ -42,7 +42,7 @@ namespace MelveVo.Plugin.Marketplace.Allegro.Areas.Admin.Validators
                 .WithMessageAwait(localizationService.GetResourceAsync("Admin.MelveVo.Marketplace.Allegro.Account.Fields.HandlingTime.Invalid"));
 
             RuleFor(model => model.LocationCountryCode)
-                .Matches("^[a-z]{2}$")
+                .Matches("^[A-Za-z]{2}$")
                 .When(model => !string.IsNullOrWhiteSpace(model.LocationCountryCode))
                 .WithMessageAwait(localizationService.GetResourceAsync("Admin.MelveVo.Marketplace.Allegro.Account.Fields.LocationCountryCode.Invalid"));
 
