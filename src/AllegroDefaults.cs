@@ -205,22 +205,22 @@ public class AllegroDefaults
     /// <summary>
     /// Category tree cache key
     /// </summary>
-    public static CacheKey CategoriesCacheKey => new("MelveVoAllegroCategories");
+    public static CacheKey CategoriesCacheKey => new("MelveVoAllegroCategories.{0}-{1}");
 
     /// <summary>
     /// Parameter tree cache key prefix
     /// </summary>
-    public static CacheKey ParametersCacheKey => new("MelveVoAllegroParameters");
+    public static CacheKey ParametersCacheKey => new("MelveVoAllegroParameters.{0}-{1}");
 
     /// <summary>
     /// Delivery services dictionary cache key
     /// </summary>
-    public static CacheKey CarriersCacheKey => new("MelveVoAllegroCarriers");
+    public static CacheKey CarriersCacheKey => new("MelveVoAllegroCarriers.{0}");
 
     /// <summary>
     /// Saleable product lists cache key
     /// </summary>
-    public static CacheKey AccountListsCacheKey => new("MelveVoAllegroAccountLists");
+    public static CacheKey AccountListsCacheKey => new("MelveVoAllegroAccountLists.{0}");
 
     /// <summary>
     /// Cache key prefix
