@@ -85,6 +85,5 @@ public class ClientTests : IClassFixture<TestHost>
         Assert.Equal(failEveryAttempt ? 503 : 200, me.StatusCode);
         Assert.Equal(!failEveryAttempt, me.IsSuccess);
         Assert.Equal(failEveryAttempt ? null : account.SellerId, me.Data?.Id);
-        await TestHost.AddFaultAsync("/me", 503, 0);
     }
 }
