@@ -32,6 +32,7 @@ public static class AllegroLocaleResources
         "MelveVo.Allegro.",
         "MelveVo.Plugin.Marketplace.Allegro.",
         "Allegro.Synchronize.",
+        "Allegro.Import.",
         "Enums.MelveVo.Plugin.Marketplace.Allegro."
     ];
 
@@ -185,6 +186,8 @@ public static class AllegroLocaleResources
             ["Admin.MelveVo.Plugin.Marketplace.Allegro.Settings.SerialNumber"] = "Serial number",
             ["Admin.MelveVo.Plugin.Marketplace.Allegro.Settings.StoreUrl"] = "Store URL",
             ["Admin.MelveVo.Plugin.Marketplace.Allegro.Settings.showDebugInfo"] = "Write debug log file",
+            ["Allegro.Import.AccountNotConnected"] = "The account is not connected to Allegro.",
+            ["Allegro.Import.Busy"] = "Another offer operation is running. Try again in a moment.",
             ["Allegro.Synchronize.AwaitingCardMatch"] = "Waiting for the product to be matched to an Allegro catalog card by EAN.",
             ["Allegro.Synchronize.CardCreated"] = "new catalog card in category",
             ["Allegro.Synchronize.CardMatchedGtin"] = "matched to catalog card",
