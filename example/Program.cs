@@ -29,6 +29,9 @@ builder.Services.AddControllersWithViews(options =>
 builder.Services.AddSingleton<ScheduleTaskRunner>();
 builder.Services.AddHostedService<ScheduleTaskBackgroundService>();
 
+//the host's plug-ins folder, where the plug-in keeps its debug log file
+Directory.CreateDirectory(Path.Combine(builder.Environment.ContentRootPath, "Plugins"));
+
 var app = builder.Build();
 
 app.UseNopStandIn();

@@ -258,18 +258,27 @@ public class TestDataPlugin : BasePlugin, IWidgetPlugin
     public bool HideInWidgetList => true;
 
     /// <summary>
+    /// Setting key of the trial period end, kept after uninstall
+    /// </summary>
+    protected const string TrialPeriodEndKey = "MelveVoAllegro.TrialPeriodEndUtc";
+
+    /// <summary>
     /// Install the plugin
     /// </summary>
     public override async Task InstallAsync()
     {
         _migrationManager.ApplyUpMigration(new SchemaMigration());
 
+        //the trial is set once: its end stays recorded when the plugin is uninstalled, so a reinstall does not renew it
+        var trialPeriodEndUtc = await _settingService.GetSettingByKeyAsync<DateTime?>(TrialPeriodEndKey) ?? DateTime.UtcNow.AddDays(30);
+        await _settingService.SetSettingAsync(TrialPeriodEndKey, trialPeriodEndUtc);
+
         var storeUrl = await GetStoreUrlAsync();
         await _settingService.SaveSettingAsync(new AllegroMarketplaceSettings
         {
             showDebugInfo = false,
             StoreUrl = storeUrl,
-            TrialPeriodEndUtc = DateTime.UtcNow.AddDays(30),
+            TrialPeriodEndUtc = trialPeriodEndUtc,
             ProductMatchMode = ProductMatchMode.EanOnly,
             LogMode = IntegrationLogMode.All,
             LogRetentionDays = 30,
