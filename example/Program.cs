@@ -12,7 +12,6 @@ var pluginAssembly = typeof(TestDataPlugin).Assembly;
 //the stand-in (data, services) and the plug-in (its NopStartup, consumers, tasks, routes and plugin class)
 builder.Services.AddNopStandIn(configuration, builder.Environment.ContentRootPath);
 builder.Services.AddNopPlugin(configuration, pluginAssembly, AllegroDefaults.SystemName, "Allegro marketplace");
-builder.Services.AddScoped<Nop.Core.Events.IEventPublisher, HostEventPublisher>();
 
 //MVC with the plug-in's controllers and compiled views; models validated on binding
 builder.Services.AddScoped<ValidationFilter>();
