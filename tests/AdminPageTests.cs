@@ -11,6 +11,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Catalog;
 using Nop.Data;
 using Nop.Services.Catalog;
+using Nop.Services.Messages;
 using Xunit;
 
 namespace MelveVo.Plugin.Marketplace.Allegro.Tests;
@@ -110,6 +111,17 @@ public class AdminPageTests : IClassFixture<TestHost>
         var result = await _host.Get<IValidator<ConfigurationModel>>().ValidateAsync(model);
 
         Assert.Equal(invalidProperty is null ? [] : [invalidProperty], result.Errors.Select(error => error.PropertyName).Distinct());
+    }
+
+    [Fact]
+    public async Task DebugLog_ClearedThenDownloaded_SaysItIsEmpty()
+    {
+        Assert.IsType<RedirectToActionResult>(await Controller<AllegroLogController>().ClearDebugLog());
+        var controller = Controller<AllegroLogController>();
+
+        Assert.IsType<RedirectToActionResult>(await controller.DownloadDebugLog());
+        var notification = Assert.Single(((NotificationService)controller.HttpContext.RequestServices.GetRequiredService<INotificationService>()).Notifications);
+        Assert.Equal((NotifyType.Error, "The debug log is empty."), (notification.Type, notification.Message));
     }
 
     [Fact]

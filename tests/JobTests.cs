@@ -172,6 +172,31 @@ public class JobTests : IClassFixture<TestHost>
         Assert.Equal(("135.30", 7, listing.Sku, "10"), (offer["sellingMode"]!["price"]!["amount"]!.GetValue<string>(),
             offer["stock"]!["available"]!.GetValue<int>(), offer["external"]!["id"]!.GetValue<string>(), offer["category"]!["id"]!.GetValue<string>()));
         Assert.NotNull(offer["productSet"]![0]!["product"]!["id"]);
+
+        //the status check follows the finished operation's 303 (the host's client does not redirect) to the offer
+        await Task.Delay(TimeSpan.FromSeconds(2.5));
+        Assert.Equal(1, (await Manager.RefreshListingsNowAsync([listing.Id])).Succeeded);
+        listing = await ListingAsync(account, product);
+        Assert.Equal((AllegroListingStatus.Active, "ACTIVE", null), (listing.Status, listing.PublicationStatus, listing.OperationId));
+    }
+
+    [Fact]
+    public async Task UploadListings_AutomaticMode_QueuesPublishedSimpleProductsWithoutListing()
+    {
+        var account = await AccountAsync(a => a.ListingMode = ListingMode.Automatic);
+        var listed = await ProductAsync(Mug350);
+        var listing = await UploadAsync(account, listed);
+        var product = await ProductAsync(Mug350);
+        var unpublished = await ProductAsync(Mug350);
+        unpublished.Published = false;
+        await _host.Get<IRepository<Product>>().UpdateAsync(unpublished);
+
+        await Manager.UploadListingsAsync(account.Id, true);
+
+        Assert.Equal(listing.Id, (await ListingAsync(account, listed)).Id);
+        var queued = await ListingAsync(account, product);
+        Assert.Equal((AllegroListingStatus.Active, "ACTIVE"), (queued.Status, queued.PublicationStatus));
+        Assert.Empty(await _host.Get<AllegroListingService>().GetListingsByProductAsync(unpublished.Id, account.Id));
     }
 
     [Fact]

@@ -56,6 +56,7 @@ public static class HostInstaller
         public string Sku { get; set; }
         public string Gtin { get; set; }
         public string ManufacturerPartNumber { get; set; }
+        public string Manufacturer { get; set; }
         public decimal Price { get; set; }
         public int Stock { get; set; }
         public decimal Weight { get; set; }
@@ -134,6 +135,13 @@ public static class HostInstaller
                 UpdatedOnUtc = DateTime.UtcNow
             };
             await productRepository.InsertAsync(product);
+
+            if (!string.IsNullOrEmpty(item.Manufacturer))
+            {
+                var manufacturer = new Manufacturer { Name = item.Manufacturer, Published = true };
+                await services.GetRequiredService<IRepository<Manufacturer>>().InsertAsync(manufacturer);
+                await services.GetRequiredService<IRepository<ProductManufacturer>>().InsertAsync(new ProductManufacturer { ProductId = product.Id, ManufacturerId = manufacturer.Id });
+            }
 
             var displayOrder = 0;
             foreach (var name in item.Categories.Where(categories.ContainsKey))

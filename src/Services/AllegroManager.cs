@@ -850,7 +850,7 @@ public partial class AllegroManager
     protected virtual async Task EnqueueAutomaticAsync(AllegroAccount account)
     {
         var products = await _productRepository.Table
-            .Where(product => !product.Deleted && product.Published && product.ProductType == ProductType.SimpleProduct)
+            .Where(product => !product.Deleted && product.Published && product.ProductTypeId == (int)ProductType.SimpleProduct)
             .OrderBy(product => product.Id).ToListAsync();
         var queued = 0;
         foreach (var product in products)

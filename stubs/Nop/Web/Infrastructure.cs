@@ -23,11 +23,12 @@ namespace Nop.Web.Framework.Infrastructure.Extensions
     public static partial class HttpClientBuilderExtensions
     {
         /// <summary>
-        /// Proxy settings are the host's: the stand-in has none, so the builder is returned unchanged
+        /// Proxy settings are the host's: the stand-in has none, so the client gets a plain HttpClientHandler as its
+        /// primary handler, as the host's proxy setting gives it
         /// </summary>
         public static IHttpClientBuilder WithProxy(this IHttpClientBuilder httpClientBuilder)
         {
-            return httpClientBuilder;
+            return httpClientBuilder.ConfigurePrimaryHttpMessageHandler(() => new System.Net.Http.HttpClientHandler());
         }
     }
 }

@@ -128,7 +128,7 @@ public class AllegroLogController : BaseAdminController
 		var (bytes, errorMessage) = await _zendatraLogger.ReadAllBytesAsync();
 		if (!string.IsNullOrEmpty(errorMessage) || bytes is null)
 		{
-			_notificationService.ErrorNotification(errorMessage ?? await _localizationService.GetResourceAsync("MelveVo.Allegro.Admin.Log.DebugLogEmpty"));
+			_notificationService.ErrorNotification(string.IsNullOrEmpty(errorMessage) ? await _localizationService.GetResourceAsync("MelveVo.Allegro.Admin.Log.DebugLogEmpty") : errorMessage);
 
 			return RedirectToAction(nameof(List));
 		}
