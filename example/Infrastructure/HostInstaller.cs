@@ -95,6 +95,8 @@ public static class HostInstaller
         var productCategoryRepository = services.GetRequiredService<IRepository<ProductCategory>>();
         var pictureRepository = services.GetRequiredService<IRepository<Picture>>();
         var productPictureRepository = services.GetRequiredService<IRepository<ProductPicture>>();
+        var manufacturerRepository = services.GetRequiredService<IRepository<Manufacturer>>();
+        var productManufacturerRepository = services.GetRequiredService<IRepository<ProductManufacturer>>();
 
         var categories = new Dictionary<string, Category>(StringComparer.InvariantCultureIgnoreCase);
         var order = 0;
@@ -139,8 +141,8 @@ public static class HostInstaller
             if (!string.IsNullOrEmpty(item.Manufacturer))
             {
                 var manufacturer = new Manufacturer { Name = item.Manufacturer, Published = true };
-                await services.GetRequiredService<IRepository<Manufacturer>>().InsertAsync(manufacturer);
-                await services.GetRequiredService<IRepository<ProductManufacturer>>().InsertAsync(new ProductManufacturer { ProductId = product.Id, ManufacturerId = manufacturer.Id });
+                await manufacturerRepository.InsertAsync(manufacturer);
+                await productManufacturerRepository.InsertAsync(new ProductManufacturer { ProductId = product.Id, ManufacturerId = manufacturer.Id });
             }
 
             var displayOrder = 0;
