@@ -329,7 +329,7 @@ public class AllegroDefaults
     /// </summary>
     public static string[] GtinParameterNames { get; } =
     [
-        "EAN (GTIN)", "Kod EAN", "Numer katalogowy"
+        "EAN (GTIN)", "Kod EAN"
     ];
 
     /// <summary>
@@ -337,7 +337,7 @@ public class AllegroDefaults
     /// </summary>
     public static string[] BrandParameterNames { get; } =
     [
-        "Marka", "Kod producenta", "Nazwa odpowiedzialnego producenta", "Nazwa importera"
+        "Marka", "Nazwa odpowiedzialnego producenta", "Nazwa importera"
     ];
 
     /// <summary>
@@ -426,8 +426,8 @@ public class AllegroDefaults
     /// </summary>
     public static string GetOfferUrl(string offerId, bool sandbox)
     {
-        var productionUrl = sandbox ? AllegroDefaults.SandboxAppsConsoleUrl : AllegroDefaults.AppsConsoleUrl;
-        return productionUrl + "/offers/" + Uri.EscapeDataString(offerId ?? string.Empty);
+        var productionUrl = sandbox ? AllegroDefaults.SandboxAuthUrl : AllegroDefaults.AuthUrl;
+        return productionUrl + "/oferta/" + Uri.EscapeDataString(offerId ?? string.Empty);
     }
 
     /// <summary>
@@ -435,8 +435,8 @@ public class AllegroDefaults
     /// </summary>
     public static string GetProductUrl(string productId, bool sandbox)
     {
-        var productionUrl = sandbox ? AllegroDefaults.SandboxAppsConsoleUrl : AllegroDefaults.AppsConsoleUrl;
-        return productionUrl + "/products/" + Uri.EscapeDataString(productId ?? string.Empty);
+        var productionUrl = sandbox ? AllegroDefaults.SandboxAuthUrl : AllegroDefaults.AuthUrl;
+        return productionUrl + "/produkt/" + Uri.EscapeDataString(productId ?? string.Empty);
     }
 
     /// <summary>

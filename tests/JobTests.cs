@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Text.Json.Nodes;
 using LinqToDB.Async;
 using MelveVo.Plugin.Marketplace.Allegro.Api;
+using MelveVo.Plugin.Marketplace.Allegro.Areas.Admin.Factories;
 using MelveVo.Plugin.Marketplace.Allegro.Domain;
 using MelveVo.Plugin.Marketplace.Allegro.Services;
 using Microsoft.AspNetCore.WebUtilities;
@@ -178,6 +179,16 @@ public class JobTests : IClassFixture<TestHost>
         Assert.Equal(1, (await Manager.RefreshListingsNowAsync([listing.Id])).Succeeded);
         listing = await ListingAsync(account, product);
         Assert.Equal((AllegroListingStatus.Active, "ACTIVE", null), (listing.Status, listing.PublicationStatus, listing.OperationId));
+        //the product panel links the offer's page on the marketplace
+        Assert.Equal("https://allegro.pl/oferta/" + listing.OfferId, (await _host.Get<AllegroModelFactory>().PrepareListingModelAsync(listing, product, account)).OfferUrl);
+    }
+
+    [Fact]
+    public async Task MatchingCategories_AreFoundBelowTheTopLevel()
+    {
+        var (categories, error) = await Manager.GetMatchingCategoriesAsync(await AccountAsync(), "kuchnia");
+
+        Assert.Equal(("10", "Dom i Ogród / Kuchnia", null), (Assert.Single(categories).Id, categories[0].Name, error));
     }
 
     [Fact]
@@ -418,7 +429,7 @@ public class JobTests : IClassFixture<TestHost>
         var records = new List<(AllegroOrder Record, Address Address)>();
         foreach (var daysAgo in new[] { 100, 1 })
         {
-            var address = new Address { FirstName = "Jan", LastName = "Nowak", Address1 = "Długa 1", City = "Kraków", PhoneNumber = "500600700", CreatedOnUtc = DateTime.UtcNow };
+            var address = new Address { FirstName = "Jan", LastName = "Nowak", Email = "jan@example.test", Address1 = "Długa 1", City = "Kraków", PhoneNumber = "500600700", CreatedOnUtc = DateTime.UtcNow };
             await scope.GetRequiredService<IAddressService>().InsertAddressAsync(address);
             var order = new Order { OrderGuid = Guid.NewGuid(), StoreId = _host.StoreId, BillingAddressId = address.Id, CreatedOnUtc = DateTime.UtcNow.AddDays(-daysAgo) };
             await scope.GetRequiredService<IOrderService>().InsertOrderAsync(order);
@@ -435,10 +446,13 @@ public class JobTests : IClassFixture<TestHost>
         await Manager.DeleteOldLogRecordsAsync();
 
         var check = _host.Scope();
-        var addresses = new List<string>();
+        var addresses = new List<(string, string)>();
         foreach (var (record, address) in records)
-            addresses.Add((await check.GetRequiredService<IAddressService>().GetAddressByIdAsync(address.Id)).FirstName);
-        Assert.Equal([AllegroDefaults.PiiRemovedText, "Jan"], addresses);
+        {
+            var stored = await check.GetRequiredService<IAddressService>().GetAddressByIdAsync(address.Id);
+            addresses.Add((stored.FirstName, stored.Email));
+        }
+        Assert.Equal([(AllegroDefaults.PiiRemovedText, null), ("Jan", "jan@example.test")], addresses);
         Assert.NotNull((await check.GetRequiredService<AllegroOrderService>().GetByCheckoutFormIdAsync(records[0].Record.CheckoutFormId)).PiiDeletedOnUtc);
         Assert.Equal([$"{marker} 29"], await check.GetRequiredService<IRepository<AllegroLog>>().Table.Where(log => log.Message.StartsWith(marker)).Select(log => log.Message).ToListAsync());
     }

@@ -162,6 +162,7 @@ namespace MelveVo.Plugin.Marketplace.Allegro.Services
             address.Address1 = AllegroDefaults.PiiRemovedText;
             address.Address2 = null;
             address.Company = null;
+            address.Email = null;
             address.PhoneNumber = null;
             address.FaxNumber = null;
 

@@ -410,7 +410,10 @@ public partial class AllegroManager
 
         var error = await EnsureConnectionAsync(account, AllegroLogType.Connection);
         if (!string.IsNullOrEmpty(error))
+        {
+            result.Error = error;
             return result;
+        }
 
         var categoryResponse = await _allegroHttpClient.GetAccountCategoriesAsync(account);
         var categoryError = FormatError(categoryResponse.Error);
@@ -506,11 +509,11 @@ public partial class AllegroManager
         if (!AllegroAccountService.HasCredentials(account))
             return (null, "Connection setup is not finished");
 
-        var (categories, error) = await GetCategoriesAsync(account, null);
-        if (categories == null)
-            return (null, error);
+        var response = await _allegroHttpClient.GetAccountCategoriesAsync(account);
+        if (!response.IsSuccess)
+            return (null, FormatError(response.Error));
 
-        return (categories
+        return (response.Data
             .Where(category => category.Name.Contains(name, StringComparison.CurrentCultureIgnoreCase))
             .Select(category => new AllegroListItem { Id = category.Id, Name = category.Path })
             .ToList(), null);
