@@ -72,7 +72,7 @@ public class AllegroDefaults
     public static string ShippingRateComputationMethodSystemName => SystemName;
 
     /// <summary>
-    /// Allegro API address (AD-1)
+    /// Allegro API address
     /// </summary>
     public static string ApiUrl => "https://api.allegro.pl";
 
@@ -102,7 +102,7 @@ public class AllegroDefaults
     public static string SandboxAppsConsoleUrl => "https://apps.developer.allegro.pl.allegrosandbox.pl";
 
     /// <summary>
-    /// Allegro API media type (AD-3)
+    /// Allegro API media type
     /// </summary>
     public static string MediaType => "application/vnd.allegro.public.v1+json";
 
@@ -128,32 +128,32 @@ public class AllegroDefaults
     public static int RequestTimeoutSeconds => 60;
 
     /// <summary>
-    /// Number of attempts per request (AD-3)
+    /// Number of attempts per request
     /// </summary>
     public static int MaxAttemptsPerRequest => 3;
 
     /// <summary>
-    /// Maximum retry delay for one request (AD-3)
+    /// Maximum retry delay for one request
     /// </summary>
     public static TimeSpan MaxRetryDelay => TimeSpan.FromSeconds(20);
 
     /// <summary>
-    /// Access token renewal margin before expiration (BL-1)
+    /// Access token renewal margin before expiration
     /// </summary>
     public static TimeSpan AccessTokenRenewalMargin => TimeSpan.FromSeconds(300);
 
     /// <summary>
-    /// Maximum log text body length (AD-26)
+    /// Maximum log text body length
     /// </summary>
     public static int MaxLoggedBodyLength => 100000;
 
     /// <summary>
-    /// Orders page size (AD-5)
+    /// Orders page size
     /// </summary>
     public static int OrdersPageSize => 100;
 
     /// <summary>
-    /// Safety limit for order pages number (AD-5)
+    /// Safety limit for order pages number
     /// </summary>
     public static int MaxOrderPagesPerRun => 15;
 
@@ -163,22 +163,22 @@ public class AllegroDefaults
     public static int MaxCheckoutFormOffset => 10000;
 
     /// <summary>
-    /// Offers page size (AD-7)
+    /// Offers page size
     /// </summary>
     public static int OffersPageSize => 1000;
 
     /// <summary>
-    /// Safety limit for offers list pages per offer link (AD-9 / E-B1)
+    /// Safety limit for offers list pages per offer link
     /// </summary>
     public static int MaxOfferPagesPerLink => 20;
 
     /// <summary>
-    /// After-sales page size (AD-6)
+    /// After-sales page size
     /// </summary>
     public static int AfterSalesPageSize => 60;
 
     /// <summary>
-    /// Default marketplace for new products (AD-13)
+    /// Default marketplace for new products
     /// </summary>
     public static string DefaultMarketplace => "allegro-pl";
 
@@ -193,12 +193,12 @@ public class AllegroDefaults
     public static string DefaultLanguage => "pl-PL";
 
     /// <summary>
-    /// Category tree cache time in minutes (AD-15)
+    /// Category tree cache time in minutes
     /// </summary>
     public static int CategoryCacheTime => 1440;
 
     /// <summary>
-    /// Saleable product list cache time in minutes (AD-7)
+    /// Saleable product list cache time in minutes
     /// </summary>
     public static int AccountListsCacheTime => 60;
 
@@ -228,7 +228,7 @@ public class AllegroDefaults
     public static string CacheKeyPrefix => "MelveVoAllegro";
 
     /// <summary>
-    /// Default order handling time on Allegro (PT-6)
+    /// Default order handling time on Allegro
     /// </summary>
     public static string DefaultHandlingTime => "PT24H";
 
@@ -243,7 +243,7 @@ public class AllegroDefaults
     public static string DefaultLocationCountryCode => "PL";
 
     /// <summary>
-    /// Available handling times on Allegro (PT-6)
+    /// Available handling times on Allegro
     /// </summary>
     public static string[] HandlingTimes { get; } =
     [
@@ -282,12 +282,12 @@ public class AllegroDefaults
     public static string PublicationEnded => "ENDED";
 
     /// <summary>
-    /// Listing termination reason caused by exhausted stock (TF-10)
+    /// Listing termination reason caused by exhausted stock
     /// </summary>
     public static string EndedByEmptyStock => "OUT_OF_STOCK";
 
     /// <summary>
-    /// Condition indicating the fact of listing on Allegro (NT-8)
+    /// Condition indicating the fact of listing on Allegro
     /// </summary>
     public static string ProductListed => "issue.offers.error.applied.promotion.products.product.not.listed";
 
@@ -309,13 +309,13 @@ public class AllegroDefaults
     public static string FulfillmentReturned => "RETURNED";
 
     /// <summary>
-    /// Terms provider information (E-A3)
+    /// Terms provider information
     /// </summary>
     public static string ProviderSeller => "SELLER";
     public static string ProviderAllegro => "ALLEGRO";
 
     /// <summary>
-    /// Payment terms (AD-12)
+    /// Payment terms
     /// </summary>
     public static string PaymentCashOnDelivery => "CASH_ON_DELIVERY";
 
@@ -325,7 +325,7 @@ public class AllegroDefaults
     public static string ConditionParameterId => "11323";
 
     /// <summary>
-    /// GTIN/EAN parameter names (PG-4).
+    /// GTIN/EAN parameter names.
     /// </summary>
     public static string[] GtinParameterNames { get; } =
     [
@@ -333,7 +333,7 @@ public class AllegroDefaults
     ];
 
     /// <summary>
-    /// Brand parameter names (AU-11).
+    /// Brand parameter names.
     /// </summary>
     public static string[] BrandParameterNames { get; } =
     [
@@ -341,7 +341,7 @@ public class AllegroDefaults
     ];
 
     /// <summary>
-    /// Manufacturer code parameter names (AU-12/13).
+    /// Manufacturer code parameter names.
     /// </summary>
     public static string[] MpnParameterNames { get; } =
     [
@@ -349,7 +349,7 @@ public class AllegroDefaults
     ];
 
     /// <summary>
-    /// Fixed order operation backoff schedule (AD-24). The index is the number of failures occurred.
+    /// Fixed order operation backoff schedule. The index is the number of failures occurred.
     /// </summary>
     public static TimeSpan[] RetryDelays { get; } =
     [
@@ -368,32 +368,32 @@ public class AllegroDefaults
     #region New product validation limits
 
     /// <summary>
-    /// Minimum product name length on Allegro (AU-2)
+    /// Minimum product name length on Allegro
     /// </summary>
     public static int MinNameLength => 12;
 
     /// <summary>
-    /// Maximum product name length on Allegro (AU-2)
+    /// Maximum product name length on Allegro
     /// </summary>
     public static int MaxNameLength => 75;
 
     /// <summary>
-    /// Minimum number of words in the Allegro product name (AU-2)
+    /// Minimum number of words in the Allegro product name
     /// </summary>
     public static int MinNameWords => 3;
 
     /// <summary>
-    /// Maximum number of images per offer (AU-3)
+    /// Maximum number of images per offer
     /// </summary>
     public static int MaxImages => 16;
 
     /// <summary>
-    /// Maximum description size in bytes (AU-4)
+    /// Maximum description size in bytes
     /// </summary>
     public static int MaxDescriptionBytes => 40000;
 
     /// <summary>
-    /// Maximum number of description sections (AU-4)
+    /// Maximum number of description sections
     /// </summary>
     public static int MaxDescriptionSections => 100;
 
@@ -402,41 +402,41 @@ public class AllegroDefaults
     #region New product paths and parameters
 
     /// <summary>
-    /// Maximum length of an offer "external id" (AK-6)
+    /// Maximum length of an offer "external id"
     /// </summary>
     public static int MaxExternalIdLength => 100;
 
     /// <summary>
-    /// Maximum waybill length (AF-7)
+    /// Maximum waybill length
     /// </summary>
     public static int MaxWaybillLength => 64;
 
     /// <summary>
-    /// Maximum length of the custom courier name (AF-2a/b)
+    /// Maximum length of the custom courier name
     /// </summary>
     public static int MaxCarrierNameLength => 30;
 
     /// <summary>
-    /// Safety and warning information size limit (AT-6)
+    /// Safety and warning information size limit
     /// </summary>
     public static int MaxSafetyInformationLength => 5000;
 
     /// <summary>
-    /// Allegro offer URL for the given environment (AR-9)
+    /// Allegro offer URL for the given environment
     /// </summary>
     public static string GetOfferUrl(string offerId, bool sandbox)
     {
-        var productionUrl = sandbox ? AllegroDefaults.SandboxAuthUrl : AllegroDefaults.AuthUrl;
-        return productionUrl + "/oferta/" + Uri.EscapeDataString(offerId ?? string.Empty);
+        var baseUrl = sandbox ? AllegroDefaults.SandboxAuthUrl : AllegroDefaults.AuthUrl;
+        return baseUrl + "/oferta/" + Uri.EscapeDataString(offerId ?? string.Empty);
     }
 
     /// <summary>
-    /// Allegro product URL for the given environment (AR-9)
+    /// Allegro product URL for the given environment
     /// </summary>
     public static string GetProductUrl(string productId, bool sandbox)
     {
-        var productionUrl = sandbox ? AllegroDefaults.SandboxAuthUrl : AllegroDefaults.AuthUrl;
-        return productionUrl + "/produkt/" + Uri.EscapeDataString(productId ?? string.Empty);
+        var baseUrl = sandbox ? AllegroDefaults.SandboxAuthUrl : AllegroDefaults.AuthUrl;
+        return baseUrl + "/produkt/" + Uri.EscapeDataString(productId ?? string.Empty);
     }
 
     /// <summary>
@@ -449,50 +449,50 @@ public class AllegroDefaults
 
     #endregion
 
-    #region Phase C constants
+    #region Listing and order task constants
 
     /// <summary>
-    /// Maximum number of items added to the queue by autoenqueue in one run (AR-4 / H-12).
+    /// Maximum number of items added to the queue by autoenqueue in one run.
     /// </summary>
     public static int AutoEnqueuePerRun => 1000;
 
     /// <summary>
-    /// History marker prefix for a product marked as skipped (AR-4).
+    /// History marker prefix for a product marked as skipped.
     /// </summary>
     public static string SkippedProductMarkerPrefix => "Skipped: ";
 
     /// <summary>
-    /// Status refresh (GS-6) limit per one task execution.
+    /// Status refresh limit per one task execution.
     /// </summary>
     public static int StatusRefreshPerRun => 200;
 
     /// <summary>
-    /// Minimum interval between status refresh attempts (GS-6) for a given mapped product.
+    /// Minimum interval between status refresh attempts for a given mapped product.
     /// </summary>
     public static TimeSpan StatusRefreshInterval => TimeSpan.FromHours(24);
 
     /// <summary>
-    /// Upper time limit for waiting for an asynchronous operation on Allegro (AG-3).
+    /// Upper time limit for waiting for an asynchronous operation on Allegro.
     /// </summary>
     public static TimeSpan OperationTimeout => TimeSpan.FromHours(24);
 
     /// <summary>
-    /// Number of offers read in one pass of the full reconciliation (AJ-8).
+    /// Number of offers read in one pass of the full reconciliation.
     /// </summary>
     public static int PriceQuantityPageSize => 500;
 
     /// <summary>
-    /// Maximum number of rows accepted by one parameter synchronization request (AG-4).
+    /// Maximum number of rows accepted by one parameter synchronization request.
     /// </summary>
     public static int MaxRowsPerAdminRequest => 50;
 
     /// <summary>
-    /// Overlap of consecutive incremental import windows (AI-1).
+    /// Overlap of consecutive incremental import windows.
     /// </summary>
     public static TimeSpan OrdersOverlap => TimeSpan.FromDays(2);
 
     /// <summary>
-    /// Maximum order age at the time of import (WZ-10): orders older than this are not imported.
+    /// Maximum order age at the time of import: orders older than this are not imported.
     /// </summary>
     public static TimeSpan MaxOrdersAge => TimeSpan.FromDays(80);
 
@@ -501,7 +501,7 @@ public class AllegroDefaults
     #region Order import / carrier plugin constants
 
     /// <summary>
-    /// Default e-mail address of the virtual customer account (AK-4b).
+    /// Default e-mail address of the virtual customer account.
     /// </summary>
     public static string DefaultVirtualCustomerEmail => "dodocustomer@allegro.example";
 
@@ -516,7 +516,7 @@ public class AllegroDefaults
     public static string CustomerRoleName => "Allegro (Dodo)";
 
     /// <summary>
-    /// Virtual product SKU for the Allegro market (AK-5).
+    /// Virtual product SKU for the Allegro market.
     /// </summary>
     public static string VirtualProductSku => "ALLEGRO-VIRTUAL";
 
@@ -526,7 +526,7 @@ public class AllegroDefaults
     public static string VirtualProductName => "Allegro – product ordered";
 
     /// <summary>
-    /// Shipping method name for imported Allegro orders (AK-8).
+    /// Shipping method name for imported Allegro orders.
     /// </summary>
     public static string FulfillmentShippingMethod => "Allegro Fulfillment";
 
@@ -536,27 +536,27 @@ public class AllegroDefaults
     public static string PiiRemovedText => "[removed]";
 
     /// <summary>
-    /// Size of one personal data cleanup batch (AL-6).
+    /// Size of one personal data cleanup batch.
     /// </summary>
     public static int PiiCleanupBatchSize => 500;
 
     /// <summary>
-    /// Default carrier value used by the hidden shipping computation method (AK-7).
+    /// Default carrier value used by the hidden shipping computation method.
     /// </summary>
     public static string DefaultCarrierId => "INPOST";
 
     /// <summary>
-    /// Batch size for the consignment creation command (AL-1).
+    /// Batch size for the consignment creation command.
     /// </summary>
     public static int TrackingBatchSize => 100;
 
     /// <summary>
-    /// Maximum number of failed imports reprocessed per incremental import run (AI-12/AD-24).
+    /// Maximum number of failed imports reprocessed per incremental import run.
     /// </summary>
     public static int FailedImportsPerRun => 20;
 
     /// <summary>
-    /// Minimum time interval between consecutive manual import/tracking runs through the button (AL-10).
+    /// Minimum time interval between consecutive manual import/tracking runs through the button.
     /// </summary>
     public static TimeSpan ManualRunWait => TimeSpan.FromSeconds(60);
 
@@ -566,7 +566,7 @@ public class AllegroDefaults
     public static string GenericAttributePrefix => "MelveVoAllegro";
 
     /// <summary>
-    /// Generic attribute name marking a sent consignment (AL-1).
+    /// Generic attribute name marking a sent consignment.
     /// </summary>
     public static string ShipmentTrackingSentAttribute => "MelveVoAllegroTrackingSent";
 

@@ -10,7 +10,7 @@ using Xunit;
 namespace MelveVo.Plugin.Marketplace.Allegro.Tests;
 
 /// <summary>
-/// Issue 2: AccountValidator rules and AllegroAccountService on the real repository
+/// AccountValidator rules and AllegroAccountService on the real repository
 /// </summary>
 public class AccountTests : IClassFixture<TestHost>
 {

@@ -17,7 +17,7 @@ using Xunit;
 namespace MelveVo.Plugin.Marketplace.Allegro.Tests;
 
 /// <summary>
-/// Issue 5: the admin pages through their controllers, and the configuration validator
+/// The admin pages through their controllers, and the configuration validator
 /// </summary>
 public class AdminPageTests : IClassFixture<TestHost>
 {

@@ -6,7 +6,7 @@ using Xunit;
 namespace MelveVo.Plugin.Marketplace.Allegro.Tests;
 
 /// <summary>
-/// Issue 3: the Allegro client against the replacement
+/// The Allegro client against the replacement
 /// </summary>
 public class ClientTests : IClassFixture<TestHost>
 {

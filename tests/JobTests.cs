@@ -26,7 +26,7 @@ using Xunit;
 namespace MelveVo.Plugin.Marketplace.Allegro.Tests;
 
 /// <summary>
-/// Issue 6: the marketplace jobs through the manager against the Allegro replacement, and the rules they rest on
+/// The marketplace jobs through the manager against the Allegro replacement, and the rules they rest on
 /// </summary>
 public class JobTests : IClassFixture<TestHost>
 {

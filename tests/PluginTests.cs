@@ -16,7 +16,7 @@ using Xunit;
 namespace MelveVo.Plugin.Marketplace.Allegro.Tests;
 
 /// <summary>
-/// Issue 4: install and uninstall on a fresh database
+/// Install and uninstall on a fresh database
 /// </summary>
 public class PluginInstallTests : IClassFixture<TestHost>
 {
@@ -73,7 +73,7 @@ public class PluginInstallTests : IClassFixture<TestHost>
 }
 
 /// <summary>
-/// Issue 4: the licence (trial, trial expired, serial number refused by the stand-in)
+/// The licence (trial, trial expired, serial number refused by the stand-in)
 /// </summary>
 public class LicenseTests : IClassFixture<TestHost>
 {

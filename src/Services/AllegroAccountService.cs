@@ -149,8 +149,8 @@ public class AllegroAccountService
         await _listingRepository.DeleteAsync(allegroListing => allegroListing.AccountId == account.Id);
 
         await _categoryMapRepository.DeleteAsync(allegroCategoryMap => allegroCategoryMap.AccountId == account.Id);
-        var orders = await _orderRepository.Table.Where(order => order.AccountId == account.Id).Select(order => order.Id).ToListAsync();
-        foreach (var chunk in orders.Chunk(1000))
+        var orderIds = await _orderRepository.Table.Where(order => order.AccountId == account.Id).Select(order => order.Id).ToListAsync();
+        foreach (var chunk in orderIds.Chunk(1000))
         {
             await _orderItemRepository.DeleteAsync(orderItem => chunk.Contains(orderItem.AllegroOrderId));
         }

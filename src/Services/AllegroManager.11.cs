@@ -76,14 +76,14 @@ namespace MelveVo.Plugin.Marketplace.Allegro.Services
 
                     try
                     {
-                        var (resultCode, reason) = await SendOrderTrackingAsync(account, record);
+                        var (sentCount, trackingError) = await SendOrderTrackingAsync(account, record);
 
-                        if (!string.IsNullOrEmpty(reason))
+                        if (!string.IsNullOrEmpty(trackingError))
                         {
                             result.Failed++;
-                            result.Errors.Add(record.CheckoutFormId + ": " + reason);
+                            result.Errors.Add(record.CheckoutFormId + ": " + trackingError);
                         }
-                        else if (resultCode > 0)
+                        else if (sentCount > 0)
                         {
                             result.Succeeded++;
                         }
@@ -135,17 +135,17 @@ namespace MelveVo.Plugin.Marketplace.Allegro.Services
             return (product, combination);
         }
         //Converts an amount into the store currency using the order's currency rate.
-        private static decimal ConvertToStoreCurrency(decimal amount, ref AllegroManager.CurrencyState h)
+        private static decimal ConvertToStoreCurrency(decimal amount, ref AllegroManager.CurrencyState state)
         {
-            return Math.Round(amount / h.currencyRate, 4);
+            return Math.Round(amount / state.currencyRate, 4);
         }
         //When the order exposes a VAT rate the net part is derived from it; otherwise the gross amount is returned.
-        private static decimal ExcludeTax(decimal amount, ref AllegroManager.CurrencyState h)
+        private static decimal ExcludeTax(decimal amount, ref AllegroManager.CurrencyState state)
         {
-            if (!h.firstRate.HasValue || h.firstRate <= 0)
+            if (!state.firstRate.HasValue || state.firstRate <= 0)
                 return amount;
 
-            return amount / (1m + (h.firstRate.Value / 100m));
+            return amount / (1m + (state.firstRate.Value / 100m));
         }
         //Removes the personal data from an address.
         private async Task AnonymizeAddressAsync(int? addressId)

@@ -111,10 +111,10 @@ public partial class AllegroManager
 
             firstRate ??= rate;
 
-            var originalPrice = Math.Max(decimal.Zero, ParseAmount(lineItem.OriginalPrice) - unitPriceInclTax) * lineItem.Quantity;
+            var discountInclTax = Math.Max(decimal.Zero, ParseAmount(lineItem.OriginalPrice) - unitPriceInclTax) * lineItem.Quantity;
             var discountExclTax = rate is > decimal.Zero
-                ? originalPrice / (decimal.One + rate.Value / 100)
-                : originalPrice;
+                ? discountInclTax / (decimal.One + rate.Value / 100)
+                : discountInclTax;
 
             itemMappings.Add((
                 lineItem,
@@ -122,7 +122,7 @@ public partial class AllegroManager
                 combination,
                 unitPriceInclTax,
                 unitPriceExclTax,
-                originalPrice,
+                discountInclTax,
                 discountExclTax));
         }
 
@@ -296,7 +296,7 @@ public partial class AllegroManager
                 LineItemId = CommonHelper.EnsureMaximumLength(lineItem.Id?.Trim() ?? string.Empty, 50),
                 OrderItemId = orderItem.Id,
                 OfferId = CommonHelper.EnsureMaximumLength(lineItem.Offer?.Id, 50),
-                Sku = CommonHelper.EnsureMaximumLength(lineItem.Offer?.External?.Id, 100),
+                Sku = CommonHelper.EnsureMaximumLength(lineItem.Offer?.External?.Id, AllegroDefaults.MaxExternalIdLength),
                 QuantityOrdered = quantity,
                 Sent = false
             });

@@ -37,18 +37,18 @@ public partial class AllegroManager
         if (account.UploadPrices && await _currencyService.GetCurrencyByCodeAsync(currencyCode) is null)
             currencyWarning = $"Platform currency {currencyCode} is not installed; listing prices were not updated.";
 
-        var offset = listings is null ? _priceQuantityOffsetsByAccountId.GetValueOrDefault(account.Id) : 0;
-        var usedSmallPage = offset == 0;
+        var lastListingId = listings is null ? _priceQuantityOffsetsByAccountId.GetValueOrDefault(account.Id) : 0;
+        var scannedFromStart = lastListingId == 0;
 
         while (updates < maxUpdates)
         {
-            var sourceListings = listings ?? await _listingService.GetOfferListingsAsync(account.Id, offset, AllegroDefaults.PriceQuantityPageSize);
+            var sourceListings = listings ?? await _listingService.GetOfferListingsAsync(account.Id, lastListingId, AllegroDefaults.PriceQuantityPageSize);
             if (!sourceListings.Any())
             {
-                if (listings is null && !usedSmallPage)
+                if (listings is null && !scannedFromStart)
                 {
-                    offset = 0;
-                    usedSmallPage = true;
+                    lastListingId = 0;
+                    scannedFromStart = true;
                     continue;
                 }
 
@@ -68,7 +68,7 @@ public partial class AllegroManager
                 if (updates >= maxUpdates)
                     break;
 
-                offset = listing.Id;
+                lastListingId = listing.Id;
                 try
                 {
                     var product = productsById.GetValueOrDefault(listing.ProductId);
@@ -168,7 +168,7 @@ public partial class AllegroManager
         }
 
         if (listings is null)
-            _priceQuantityOffsetsByAccountId[account.Id] = offset;
+            _priceQuantityOffsetsByAccountId[account.Id] = lastListingId;
 
         if (!string.IsNullOrEmpty(currencyWarning) && (!_lastCurrencyWarningUtcByAccountId.TryGetValue(account.Id, out var lastWarningUtc) || lastWarningUtc < DateTime.UtcNow.AddDays(-1)))
         {

@@ -118,18 +118,15 @@ public partial class AllegroManager
     /// <returns>Error; null on success</returns>
     protected virtual async Task<string> RemoveListingAsync(AllegroAccount account, AllegroListing listing)
     {
-        var details = (string)null;
+        string details = null;
         if (!string.IsNullOrEmpty(listing.OfferId))
         {
             string error;
             bool success;
             int statusCode;
-            string requestDetails;
-            (success, statusCode, error, requestDetails) = string.Equals(listing.PublicationStatus, AllegroDefaults.PublicationInactive, StringComparison.InvariantCultureIgnoreCase)
+            (success, statusCode, error, details) = string.Equals(listing.PublicationStatus, AllegroDefaults.PublicationInactive, StringComparison.InvariantCultureIgnoreCase)
                 ? await DeleteOfferAsync(account, listing)
                 : await EndProductOfferAsync(account, listing);
-
-            details = requestDetails;
 
             //failed, unless already removed
             if (!success && statusCode != 404)

@@ -49,8 +49,8 @@ public partial class AllegroManager
         if (statusChanged || fulfillmentChanged)
             await AddOrderNoteAsync(order.Id, $"Zmiana z Allegro: status {previousStatus}/{previousFulfillment} -> {form.Status}/{form.Fulfillment?.Status}.");
 
-        var updatedAt = ParseDate(form.Delivery?.Address?.ModifiedAt);
-        if (updatedAt.HasValue && updatedAt.Value > (previousUpdate ?? record.CreatedOnUtc))
+        var addressModifiedAt = ParseDate(form.Delivery?.Address?.ModifiedAt);
+        if (addressModifiedAt.HasValue && addressModifiedAt.Value > (previousUpdate ?? record.CreatedOnUtc))
         {
             var address = form.Delivery.Address;
             var note = $"Adres wysyłki z Allegro: {address.FirstName} {address.LastName}, {address.CompanyName}, {address.Street}, " + $"{address.ZipCode} {address.City}, {address.CountryCode}, {address.PhoneNumber}".Replace("<br />", ", ");

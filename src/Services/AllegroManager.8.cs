@@ -376,7 +376,7 @@ public partial class AllegroManager
             if (account?.LastOrdersSyncUtc is not null && freshestDate is not null &&
                 freshestDate < account.LastOrdersSyncUtc.Value - AllegroDefaults.OrdersOverlap)
             {
-                account.LastOrdersSyncUtc = freshestDate.Value.Add(AllegroDefaults.OrdersOverlap).AddMinutes(-1F);
+                account.LastOrdersSyncUtc = freshestDate.Value.Add(AllegroDefaults.OrdersOverlap).AddMinutes(-1);
                 await _accountService.UpdateAccountAsync(account);
             }
 

@@ -29,7 +29,7 @@ public partial class AllegroManager
             }
 
             var settings = await LoadSettingsAsync();
-            var accounts = await GetActiveAccountsAsync(accountId, a => a.UploadPrices || a.UploadQuantities);
+            var accounts = await GetActiveAccountsAsync(accountId, account => account.UploadPrices || account.UploadQuantities);
 
             foreach (var account in accounts)
             {

@@ -342,12 +342,12 @@ public class AllegroAccountController : BaseAdminController
 		{
 			var listingCounts = new List<string>();
 
-			foreach (var (Status, Count) in counts
+			foreach (var (status, count) in counts
 				.Where(item => item.AccountId == account.Id)
 				.OrderBy(item => item.Status)
 				.Select(item => (item.Status, item.Count)))
 			{
-				listingCounts.Add($"{await _localizationService.GetLocalizedEnumAsync(Status)}: {Count}");
+				listingCounts.Add($"{await _localizationService.GetLocalizedEnumAsync(status)}: {count}");
 			}
 
 			return new AccountModel

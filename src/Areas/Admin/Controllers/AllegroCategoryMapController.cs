@@ -114,8 +114,7 @@ public class AllegroCategoryMapController : BaseAdminController
         var category = await _categoryService.GetCategoryByIdAsync(categoryId);
         if (account is null || category is null)
         {
-            var result = await _localizationService.GetResourceAsync("MelveVo.Allegro.AccountNotFound");
-            return Json(new { success = false, message = result });
+            return Json(new { success = false, message = await _localizationService.GetResourceAsync("MelveVo.Allegro.AccountNotFound") });
         }
 
         if (!string.IsNullOrWhiteSpace(allegroCategoryId))
@@ -128,8 +127,7 @@ public class AllegroCategoryMapController : BaseAdminController
 
             if (!allegroCategory.Leaf)
             {
-                var result = await _localizationService.GetResourceAsync("MelveVo.Allegro.CategoryNotLeaf");
-                return Json(new { success = false, message = result });
+                return Json(new { success = false, message = await _localizationService.GetResourceAsync("MelveVo.Allegro.CategoryNotLeaf") });
             }
 
             allegroCategoryName = string.IsNullOrWhiteSpace(allegroCategoryName) ? allegroCategory.Name : allegroCategoryName;
@@ -148,8 +146,7 @@ public class AllegroCategoryMapController : BaseAdminController
         var account = await _accountService.GetAccountByIdAsync(accountId);
         if (account is null)
         {
-            var result = await _localizationService.GetResourceAsync("MelveVo.Allegro.AccountNotFound");
-            return Json(new { success = false, message = result });
+            return Json(new { success = false, message = await _localizationService.GetResourceAsync("MelveVo.Allegro.AccountNotFound") });
         }
 
         var (categories, error) = await _allegroManager.SearchCategoriesAsync(name, account);
@@ -174,8 +171,7 @@ public class AllegroCategoryMapController : BaseAdminController
         var account = await _accountService.GetAccountByIdAsync(accountId);
         if (account is null)
         {
-            var result = await _localizationService.GetResourceAsync("MelveVo.Allegro.AccountNotFound");
-            return Json(new { success = false, message = result });
+            return Json(new { success = false, message = await _localizationService.GetResourceAsync("MelveVo.Allegro.AccountNotFound") });
         }
 
         var (categories, error) = await _allegroManager.GetCategoriesAsync(account, parentId);
