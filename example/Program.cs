@@ -7,7 +7,7 @@ using Nop.Core.Infrastructure;
 
 var builder = WebApplication.CreateBuilder(args);
 var configuration = builder.Configuration;
-var pluginAssembly = typeof(TestDataPlugin).Assembly;
+var pluginAssembly = typeof(AllegroMarketplacePlugin).Assembly;
 
 //the stand-in (data, services) and the plug-in (its NopStartup, consumers, tasks, routes and plugin class)
 builder.Services.AddNopStandIn(configuration, builder.Environment.ContentRootPath);

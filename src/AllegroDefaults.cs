@@ -110,7 +110,7 @@ public class AllegroDefaults
     /// User agent header value
     /// </summary>
     public static string UserAgent =>
-        string.Format(CultureInfo.InvariantCulture, "{0} integration/{1}", SystemName, Decimal.One);
+        string.Format(CultureInfo.InvariantCulture, "{0} integration/{1}", SystemName, 1);
 
     /// <summary>
     /// Content locale sent in Allegro requests
@@ -622,12 +622,12 @@ public class AllegroDefaults
     /// <summary>
     /// Cookie keeping the authorization flow data (redirect URI and PKCE code verifier)
     /// </summary>
-    public static string AudCookieName => "MelveVoAllegro.Authorization";
+    public static string AuthorizationCookieName => "MelveVoAllegro.Authorization";
 
     /// <summary>
     /// Options of the authorization flow cookie
     /// </summary>
-    public static Microsoft.AspNetCore.Http.CookieOptions HideAuthenticationCookieOptions => new()
+    public static Microsoft.AspNetCore.Http.CookieOptions AuthorizationCookieOptions => new()
     {
         HttpOnly = true,
         IsEssential = true,

@@ -7,8 +7,8 @@ namespace MelveVo.Plugin.Marketplace.Allegro
 {
     public class SystemWarningCreatedEventConsumer : IConsumer<SystemWarningCreatedEvent>
     {
-        private readonly TestDataPlugin _plugin;
-        public SystemWarningCreatedEventConsumer(TestDataPlugin plugin)
+        private readonly AllegroMarketplacePlugin _plugin;
+        public SystemWarningCreatedEventConsumer(AllegroMarketplacePlugin plugin)
         {
             _plugin = plugin;
         }

@@ -50,7 +50,7 @@ public class PluginInstallTests : IClassFixture<TestHost>
         foreach (var (_, type, _) in new[] { AllegroDefaults.ImportOrdersTask, AllegroDefaults.SendTrackingTask, AllegroDefaults.UploadListingsTask, AllegroDefaults.SyncPriceQuantityTask })
         {
             var task = await _host.Get<IScheduleTaskService>().GetTaskByTypeAsync(type);
-            tasks += task != null && typeof(IScheduleTask).IsAssignableFrom(typeof(TestDataPlugin).Assembly.GetType(task.Type)) ? 1 : 0;
+            tasks += task != null && typeof(IScheduleTask).IsAssignableFrom(typeof(AllegroMarketplacePlugin).Assembly.GetType(task.Type)) ? 1 : 0;
         }
 
         return (tableNames.Count(tables.Contains),
@@ -98,7 +98,7 @@ public class LicenseTests : IClassFixture<TestHost>
     {
         await SetLicenceAsync(null, 10);
 
-        Assert.Equal(LicenseStatus.Unregistered, await _host.Get<TestDataPlugin>().GetLicenseStatusAsync());
+        Assert.Equal(LicenseStatus.Unregistered, await _host.Get<AllegroMarketplacePlugin>().GetLicenseStatusAsync());
         Assert.Empty((await _host.Get<AllegroManager>().UploadListingsAsync(null, true)).Errors);
     }
 
@@ -106,7 +106,7 @@ public class LicenseTests : IClassFixture<TestHost>
     public async Task PastTrial_TaskBlocked_WarningShown()
     {
         await SetLicenceAsync(null, -1);
-        var message = await _host.Get<TestDataPlugin>().GetMessageAboutLicenceAsync();
+        var message = await _host.Get<AllegroMarketplacePlugin>().GetMessageAboutLicenceAsync();
 
         var result = await _host.Get<AllegroManager>().UploadListingsAsync(null, true);
         var warnings = new SystemWarningCreatedEvent();
@@ -123,7 +123,7 @@ public class LicenseTests : IClassFixture<TestHost>
     public async Task SerialNumber_IsRefusedByTheServer(int trialDaysLeft, LicenseStatus expected)
     {
         await SetLicenceAsync("SN-0001-TEST", trialDaysLeft);
-        var plugin = _host.Get<TestDataPlugin>();
+        var plugin = _host.Get<AllegroMarketplacePlugin>();
 
         Assert.Equal(expected, await plugin.GetLicenseStatusAsync());
         Assert.Contains("The serial number was not accepted (Serial number refused)", await plugin.GetMessageAboutLicenceAsync());

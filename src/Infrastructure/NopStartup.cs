@@ -36,7 +36,7 @@ public class NopStartup : INopStartup
         services.AddTransient<IValidator<AccountModel>, AccountValidator>();
         services.AddTransient<IValidator<ConfigurationModel>, ConfigurationValidator>();
 
-        services.AddScoped<TestDataPlugin>();
+        services.AddScoped<AllegroMarketplacePlugin>();
 
         services.AddScoped(_ => new ZENDATRALogger(true));
     }

@@ -228,9 +228,9 @@ public class AllegroListingBuilder
         html = Regex.Replace(html, "<!--.*?-->", string.Empty, RegexOptions.Singleline);
 
         var current = new StringBuilder();
-        var currentTag = (string)null;
+        string currentTag = null;
         var bold = false;
-        var listTag = (string)null;
+        string listTag = null;
         var listItems = new List<string>();
 
         void closeBlock()

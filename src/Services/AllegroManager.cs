@@ -79,7 +79,7 @@ public partial class AllegroManager
     protected readonly AllegroLogService _logService;
     protected readonly AllegroOrderService _allegroOrderService;
 
-    protected readonly TestDataPlugin _vsn;
+    protected readonly AllegroMarketplacePlugin _vsn;
 
     #endregion
 
@@ -119,7 +119,7 @@ public partial class AllegroManager
         AllegroListingService listingService,
         AllegroLogService logService,
         AllegroOrderService allegroOrderService,
-        TestDataPlugin vsn)
+        AllegroMarketplacePlugin vsn)
     {
         _addressSettings = addressSettings;
         _currencySettings = currencySettings;
@@ -334,9 +334,9 @@ public partial class AllegroManager
         }
 
         // Remember the flow data (redirect URI and - when enabled - PKCE code verifier) in browser cookies.
-        HttpContext.Response.Cookies.Append(AllegroDefaults.AudCookieName,
+        HttpContext.Response.Cookies.Append(AllegroDefaults.AuthorizationCookieName,
             _encryptionService.EncryptText(redirectUri + "|" + (result.Data.CodeVerifier ?? string.Empty)),
-            AllegroDefaults.HideAuthenticationCookieOptions);
+            AllegroDefaults.AuthorizationCookieOptions);
 
         return (result.Data.AuthorizationUrl, null);
     }
@@ -354,7 +354,7 @@ public partial class AllegroManager
             redirectUri = $"{requestUri.Scheme}://{requestUri.Authority}{AllegroDefaults.CallbackPath}";
 
         string codeVerifier = null;
-        if (HttpContext.Request.Cookies.TryGetValue(AllegroDefaults.AudCookieName, out var data) && !string.IsNullOrEmpty(data))
+        if (HttpContext.Request.Cookies.TryGetValue(AllegroDefaults.AuthorizationCookieName, out var data) && !string.IsNullOrEmpty(data))
         {
             var dataParts = _encryptionService.DecryptText(data).Split('|');
             if (!string.IsNullOrWhiteSpace(dataParts.FirstOrDefault()))
@@ -633,13 +633,13 @@ public partial class AllegroManager
         public decimal? firstRate;
     }
 
-    protected static decimal AddWithRounding(decimal amount, ref decimal currencyRate)
+    protected static decimal ConvertToStoreCurrencyRounded(decimal amount, ref decimal currencyRate)
     {
         var state = new CurrencyState { currencyRate = currencyRate };
         return Math.Round(ConvertToStoreCurrency(amount, ref state), 2);
     }
 
-    protected static decimal AddExclTaxWithRounding(decimal amount, ref decimal? firstRate)
+    protected static decimal ExcludeTaxRounded(decimal amount, ref decimal? firstRate)
     {
         var state = new CurrencyState { firstRate = firstRate };
         return Math.Round(ExcludeTax(amount, ref state), 2);

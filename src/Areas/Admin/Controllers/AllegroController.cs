@@ -36,7 +36,7 @@ public class AllegroController : BaseAdminController
 	protected readonly AllegroAccountService _accountService;
 	protected readonly AllegroManager _allegroManager;
 	protected readonly AllegroModelFactory _modelFactory;
-	protected readonly TestDataPlugin _plugin;
+	protected readonly AllegroMarketplacePlugin _plugin;
 
 	#endregion
 
@@ -53,7 +53,7 @@ public class AllegroController : BaseAdminController
 		AllegroAccountService accountService,
 		AllegroManager allegroManager,
 		AllegroModelFactory modelFactory,
-		TestDataPlugin plugin)
+		AllegroMarketplacePlugin plugin)
 	{
 		_dateTimeHelper = dateTimeHelper;
 		_genericAttributeService = genericAttributeService;

@@ -48,12 +48,12 @@ namespace MelveVo.Plugin.Marketplace.Allegro.Areas.Admin.Validators
 
             RuleFor(model => model.LocationProvince)
                 .Must(province => !string.IsNullOrWhiteSpace(province) && AllegroDefaults.Provinces.Contains(province.Trim()))
-                .When(model => !string.IsNullOrWhiteSpace(model.LocationCity) && IsCountry(model.LocationCountryCode))
+                .When(model => !string.IsNullOrWhiteSpace(model.LocationCity) && IsDefaultCountry(model.LocationCountryCode))
                 .WithMessageAwait(localizationService.GetResourceAsync("Admin.MelveVo.Marketplace.Allegro.Account.Fields.LocationProvince.Invalid"));
 
             RuleFor(model => model.LocationPostCode)
                 .Matches(@"^\d{2}-\d{3}$")
-                .When(model => !string.IsNullOrWhiteSpace(model.LocationCity) && IsCountry(model.LocationCountryCode))
+                .When(model => !string.IsNullOrWhiteSpace(model.LocationCity) && IsDefaultCountry(model.LocationCountryCode))
                 .WithMessageAwait(localizationService.GetResourceAsync("Admin.MelveVo.Marketplace.Allegro.Account.Fields.LocationPostCode.Invalid"));
 
             RuleFor(model => model.VatRate)
@@ -98,7 +98,7 @@ namespace MelveVo.Plugin.Marketplace.Allegro.Areas.Admin.Validators
 
         #region Utilities
 
-        private static bool IsCountry(string countryCode)
+        private static bool IsDefaultCountry(string countryCode)
         {
             return string.IsNullOrWhiteSpace(countryCode) || string.Equals(countryCode.Trim(), AllegroDefaults.DefaultLocationCountryCode, StringComparison.InvariantCultureIgnoreCase);
         }

@@ -25,7 +25,7 @@ namespace MelveVo.Plugin.Marketplace.Allegro.Services
         private static readonly SemaphoreSlim orderGate = new(1, 1);
         private static readonly ConcurrentDictionary<int, DateTime> lastRunTimes = new();
         private static readonly ConcurrentDictionary<int, int> retryCounts = new();
-        private static readonly SemaphoreSlim refreshGate = new(1, 1);
+        private static readonly SemaphoreSlim trackingGate = new(1, 1);
 
         //Sends the tracking numbers of the selected orders right away.
         public virtual async Task<AllegroRunResult> SendTrackingNowAsync(IList<int> recordIds)
@@ -49,7 +49,7 @@ namespace MelveVo.Plugin.Marketplace.Allegro.Services
 
             result.Skipped = recordIds.Count - records.Count;
 
-            if (!await refreshGate.WaitAsync(AllegroDefaults.ManualRunWait))
+            if (!await trackingGate.WaitAsync(AllegroDefaults.ManualRunWait))
             {
                 result.IsBusy = true;
 
@@ -103,7 +103,7 @@ namespace MelveVo.Plugin.Marketplace.Allegro.Services
             }
             finally
             {
-                refreshGate.Release();
+                trackingGate.Release();
             }
 
             return result;
@@ -135,12 +135,12 @@ namespace MelveVo.Plugin.Marketplace.Allegro.Services
             return (product, combination);
         }
         //Converts an amount into the store currency using the order's currency rate.
-        private static decimal ConvertToStoreCurrency(decimal amount, ref AllegroManager.CurrencyState state)
+        private static decimal ConvertToStoreCurrency(decimal amount, ref CurrencyState state)
         {
             return Math.Round(amount / state.currencyRate, 4);
         }
         //When the order exposes a VAT rate the net part is derived from it; otherwise the gross amount is returned.
-        private static decimal ExcludeTax(decimal amount, ref AllegroManager.CurrencyState state)
+        private static decimal ExcludeTax(decimal amount, ref CurrencyState state)
         {
             if (!state.firstRate.HasValue || state.firstRate <= 0)
                 return amount;

@@ -19,7 +19,7 @@ public partial class AllegroManager
     #region Fields
 
     private static readonly ConcurrentDictionary<int, DateTime> _lastCurrencyWarningUtcByAccountId = new();
-    private static readonly ConcurrentDictionary<int, int> _priceQuantityOffsetsByAccountId = new();
+    private static readonly ConcurrentDictionary<int, int> _priceQuantityLastListingIdsByAccountId = new();
 
     #endregion Fields
 
@@ -37,7 +37,7 @@ public partial class AllegroManager
         if (account.UploadPrices && await _currencyService.GetCurrencyByCodeAsync(currencyCode) is null)
             currencyWarning = $"Platform currency {currencyCode} is not installed; listing prices were not updated.";
 
-        var lastListingId = listings is null ? _priceQuantityOffsetsByAccountId.GetValueOrDefault(account.Id) : 0;
+        var lastListingId = listings is null ? _priceQuantityLastListingIdsByAccountId.GetValueOrDefault(account.Id) : 0;
         var scannedFromStart = lastListingId == 0;
 
         while (updates < maxUpdates)
@@ -168,7 +168,7 @@ public partial class AllegroManager
         }
 
         if (listings is null)
-            _priceQuantityOffsetsByAccountId[account.Id] = lastListingId;
+            _priceQuantityLastListingIdsByAccountId[account.Id] = lastListingId;
 
         if (!string.IsNullOrEmpty(currencyWarning) && (!_lastCurrencyWarningUtcByAccountId.TryGetValue(account.Id, out var lastWarningUtc) || lastWarningUtc < DateTime.UtcNow.AddDays(-1)))
         {

@@ -169,7 +169,7 @@ namespace MelveVo.Plugin.Marketplace.Allegro.Services
 		public virtual async Task<AllegroRunResult> SendTrackingAsync(int? accountId = null, bool waitForRun = false)
 		{
 			var result = new AllegroRunResult();
-			if (!await refreshGate.WaitAsync(waitForRun ? AllegroDefaults.ManualRunWait : TimeSpan.Zero))
+			if (!await trackingGate.WaitAsync(waitForRun ? AllegroDefaults.ManualRunWait : TimeSpan.Zero))
 			{
 				result.IsBusy = true;
 				return result;
@@ -242,7 +242,7 @@ namespace MelveVo.Plugin.Marketplace.Allegro.Services
 			}
 			finally
 			{
-				refreshGate.Release();
+				trackingGate.Release();
 			}
 
 			return result;

@@ -25,7 +25,7 @@ namespace MelveVo.Plugin.Marketplace.Allegro;
 /// <summary>
 /// Represents the Allegro marketplace plugin: install, uninstall, admin widgets and the licence check
 /// </summary>
-public class TestDataPlugin : BasePlugin, IWidgetPlugin
+public class AllegroMarketplacePlugin : BasePlugin, IWidgetPlugin
 {
     #region Fields
 
@@ -45,7 +45,7 @@ public class TestDataPlugin : BasePlugin, IWidgetPlugin
 
     #region Ctor
 
-    public TestDataPlugin(IConfiguration configuration,
+    public AllegroMarketplacePlugin(IConfiguration configuration,
         IHttpClientFactory httpClientFactory,
         ILocalizationService localizationService,
         IMigrationManager migrationManager,

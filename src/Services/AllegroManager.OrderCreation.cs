@@ -129,9 +129,9 @@ public partial class AllegroManager
         var subtotalInclTax = itemMappings.Sum(item => item.UnitPriceInclTax * item.LineItem.Quantity);
         var subtotalExclTax = itemMappings.Sum(item => item.UnitPriceExclTax * item.LineItem.Quantity);
         var shippingInclTax = ParseAmount(form.Delivery?.Cost);
-        var shippingExclTax = AddExclTaxWithRounding(shippingInclTax, ref firstRate);
+        var shippingExclTax = ExcludeTaxRounded(shippingInclTax, ref firstRate);
         var paymentFeeInclTax = form.Surcharges?.Sum(surcharge => ParseAmount(surcharge.PaidAmount)) ?? decimal.Zero;
-        var paymentFeeExclTax = AddExclTaxWithRounding(paymentFeeInclTax, ref firstRate);
+        var paymentFeeExclTax = ExcludeTaxRounded(paymentFeeInclTax, ref firstRate);
         var tax = subtotalInclTax - subtotalExclTax + shippingInclTax - shippingExclTax + paymentFeeInclTax - paymentFeeExclTax;
         var orderTotal = ParseAmount(form.Summary?.TotalToPay);
 
@@ -166,17 +166,17 @@ public partial class AllegroManager
             CustomerLanguageId = language.Id,
             CustomerTaxDisplayType = _taxSettings.TaxDisplayType,
             CustomerIp = "127.0.0.1",
-            OrderSubtotalInclTax = AddWithRounding(subtotalInclTax, ref currencyRate),
-            OrderSubtotalExclTax = AddWithRounding(subtotalExclTax, ref currencyRate),
+            OrderSubtotalInclTax = ConvertToStoreCurrencyRounded(subtotalInclTax, ref currencyRate),
+            OrderSubtotalExclTax = ConvertToStoreCurrencyRounded(subtotalExclTax, ref currencyRate),
             OrderSubTotalDiscountInclTax = decimal.Zero,
             OrderSubTotalDiscountExclTax = decimal.Zero,
-            OrderShippingInclTax = AddWithRounding(shippingInclTax, ref currencyRate),
-            OrderShippingExclTax = AddWithRounding(shippingExclTax, ref currencyRate),
-            PaymentMethodAdditionalFeeInclTax = AddWithRounding(paymentFeeInclTax, ref currencyRate),
-            PaymentMethodAdditionalFeeExclTax = AddWithRounding(paymentFeeExclTax, ref currencyRate),
+            OrderShippingInclTax = ConvertToStoreCurrencyRounded(shippingInclTax, ref currencyRate),
+            OrderShippingExclTax = ConvertToStoreCurrencyRounded(shippingExclTax, ref currencyRate),
+            PaymentMethodAdditionalFeeInclTax = ConvertToStoreCurrencyRounded(paymentFeeInclTax, ref currencyRate),
+            PaymentMethodAdditionalFeeExclTax = ConvertToStoreCurrencyRounded(paymentFeeExclTax, ref currencyRate),
             TaxRates = string.Empty,
-            OrderTax = AddWithRounding(tax, ref currencyRate),
-            OrderTotal = AddWithRounding(orderTotal, ref currencyRate),
+            OrderTax = ConvertToStoreCurrencyRounded(tax, ref currencyRate),
+            OrderTotal = ConvertToStoreCurrencyRounded(orderTotal, ref currencyRate),
             RefundedAmount = decimal.Zero,
             OrderDiscount = decimal.Zero,
             CheckoutAttributeDescription = string.Empty,
@@ -270,16 +270,16 @@ public partial class AllegroManager
                 OrderItemGuid = Guid.NewGuid(),
                 OrderId = order.Id,
                 ProductId = product.Id,
-                UnitPriceInclTax = AddWithRounding(unitPriceInclTax, ref currencyRate),
-                UnitPriceExclTax = AddWithRounding(unitPriceExclTax, ref currencyRate),
-                PriceInclTax = AddWithRounding(unitPriceInclTax * quantity, ref currencyRate),
-                PriceExclTax = AddWithRounding(unitPriceExclTax * quantity, ref currencyRate),
+                UnitPriceInclTax = ConvertToStoreCurrencyRounded(unitPriceInclTax, ref currencyRate),
+                UnitPriceExclTax = ConvertToStoreCurrencyRounded(unitPriceExclTax, ref currencyRate),
+                PriceInclTax = ConvertToStoreCurrencyRounded(unitPriceInclTax * quantity, ref currencyRate),
+                PriceExclTax = ConvertToStoreCurrencyRounded(unitPriceExclTax * quantity, ref currencyRate),
                 OriginalProductCost = product.ProductCost,
                 AttributeDescription = attributeDescription,
                 AttributesXml = attributesXml,
                 Quantity = quantity,
-                DiscountAmountInclTax = AddWithRounding(discountInclTax, ref currencyRate),
-                DiscountAmountExclTax = AddWithRounding(discountExclTax, ref currencyRate),
+                DiscountAmountInclTax = ConvertToStoreCurrencyRounded(discountInclTax, ref currencyRate),
+                DiscountAmountExclTax = ConvertToStoreCurrencyRounded(discountExclTax, ref currencyRate),
                 DownloadCount = 0,
                 IsDownloadActivated = false,
                 LicenseDownloadId = 0,

@@ -14,7 +14,7 @@ namespace MelveVo.Plugin.Marketplace.Allegro.Services;
 
 public partial class AllegroManager
 {
-    protected virtual async Task<(Product Product, ProductAttributeCombination Attribute)> FindOrderItemProductAsync(AllegroAccount account, CheckoutFormLineItem lineItem)
+    protected virtual async Task<(Product Product, ProductAttributeCombination Combination)> FindOrderItemProductAsync(AllegroAccount account, CheckoutFormLineItem lineItem)
     {
         var sku = lineItem.Offer?.External?.Id?.Trim() ?? string.Empty;
         var offerId = lineItem.Offer?.Id?.Trim() ?? string.Empty;
@@ -24,7 +24,7 @@ public partial class AllegroManager
         if (byListing.Product != null)
             return byListing;
 
-        var byNopSku = await GetProductAndCombinationByAllegroAccountIdAndSkuAsync(sku, account);
+        var byNopSku = await GetProductAndCombinationBySkuAsync(sku, account);
         if (byNopSku.Product != null)
             return byNopSku;
 

@@ -20,7 +20,7 @@ namespace MelveVo.Plugin.Marketplace.Allegro.Services
 {
     public partial class AllegroManager
     {
-        private async Task<(Product Product, ProductAttributeCombination Combination)> GetProductAndCombinationByAllegroAccountIdAndSkuAsync(string sku, AllegroAccount account)
+        private async Task<(Product Product, ProductAttributeCombination Combination)> GetProductAndCombinationBySkuAsync(string sku, AllegroAccount account)
         {
             sku = sku?.Trim() ?? string.Empty;
             var key = sku;

@@ -88,7 +88,7 @@ public partial class AllegroManager
 
                     if (!listingsBySku.TryGetValue(sku, out var listing))
                     {
-                        var (product, combination) = await GetProductAndCombinationByAllegroAccountIdAndSkuAsync(sku, account);
+                        var (product, combination) = await GetProductAndCombinationBySkuAsync(sku, account);
                         if (product is null || !await _storeMappingService.AuthorizeAsync(product, account.StoreId))
                         {
                             skipped++;
